@@ -1,4 +1,3 @@
-using RichMediaComposition;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -10,12 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using static RichMediaComposition.FFProbe;
-using static RichMediaComposition.FFUtil;
-using static RichMediaComposition.ImageProcessing;
-using static RichMediaComposition.FFFilterChainUtil;
-using static RichMediaComposition.FFMPEGDefaultCodecUtil;
-using static RichMediaComposition.FFMPEGExecuteUtil;
+using static qb_media_composer.RichMediaComposition;
 namespace qb_media_composer
 {
     public partial class QbMediaComposer

@@ -456,7 +456,7 @@ namespace qb_media_composer
                         cropBox,
                         bitrateFactor != 0 ? bitrateFactor : 8,
                         fps, noAudio, noEncoding, extraOutputs,
-                        optimizeFpsByContent: fps == -1 && encoder!="nvidia");
+                        p_blnIsSetForcedFpsFromInputs: fps == -1 && encoder!="nvidia");
                     
                     if (gopFactor != 0)
                     {
@@ -493,7 +493,7 @@ namespace qb_media_composer
                     var task = RunFFMPEG(command, pid,
                         fullResultFilePath,
                         extraOutputsCommand,
-                        durationInSeconds: durationInSeconds, isLowPriority: isLowPriority);
+                        expectedDuration: durationInSeconds, isLowPriority: isLowPriority);
                     Task.WaitAll(task);
                     // The key is removed once ffmpeg finishes, before the fallback runs. The
                     // fallback then registers it again for the duration of its own run.
@@ -557,7 +557,7 @@ namespace qb_media_composer
                 rendererPidIsChanged = true;
                 task = RunFFMPEG(command, pid,
                     fullResultFilePath,
-                    durationInSeconds: durationInSeconds, isLowPriority: isLowPriority);
+                    expectedDuration: durationInSeconds, isLowPriority: isLowPriority);
                 Task.WaitAll(task);
                 m_objActiveRenders.TryRemove(rendererKey, out _);
                 rendererPidIsChanged = false;

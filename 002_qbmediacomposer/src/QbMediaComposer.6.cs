@@ -141,7 +141,7 @@ namespace qb_media_composer
             return dic;
         }
 
-        private List<Dictionary<string,string>> GetRegExCaptureGroupsAsDictionaries(string toQuery, Regex regex, string[] captureGroupNames)
+        private List<Dictionary<string,string>> GetRegExCaptureGroupsAsDictionaries(string toQuery, Regex regex, params string[] captureGroupNames)
         {
             List<Match> matches = new List<Match>(regex.Matches(toQuery).Cast<Match>())
             .Where(match => captureGroupNames.Any(groupName => match.Groups[groupName].Success)).ToList();

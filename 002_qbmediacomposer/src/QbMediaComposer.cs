@@ -479,7 +479,7 @@ namespace qb_media_composer
                     isRendererRegistered = true;
 
                     string outputArg = QuoteArgument(targetFolder + name + extension);
-                    Task<FFMpegResult> t = RunFFMPEG(inputArgs, pid, output: outputArg, uiJson: "", isValidation: false, trimEnd: 0f, addProgress: false);
+                    Task<FFMpegResult> t = RunFFMPEG(inputArgs, pid, outputArg);
                     Task.WaitAll(new Task[] { t });
                     m_objActiveRenders.TryRemove(key: rendererKey, out _);
                     isRendererRegistered = false;
@@ -552,7 +552,7 @@ namespace qb_media_composer
                     m_objActiveRenders.AddOrUpdate("ConcatVideoOutro", pid, RetainExistingPidForRendererOnUpdate);
                     isRendererRegistered = true;
 
-                    Task<FFMpegResult> t = RunFFMPEG(inputArg, pid, output: outputArg, uiJson: "", isValidation: false, trimEnd: 0f, addProgress: false);
+                    Task<FFMpegResult> t = RunFFMPEG(inputArg, pid, outputArg);
                     Task.WaitAll(new Task[] { t });
                     m_objActiveRenders.TryRemove(key: "ConcatVideoOutro", out _);
                     isRendererRegistered = false;
@@ -617,7 +617,7 @@ namespace qb_media_composer
                                 encodingSnippet = "";
                                 if (inputFileExtension == ".mp4")
                                 {
-                                    decodingSnippet = GetVideoDecodingSnippet(mapNegativeOnePtsToZero: false);
+                                    decodingSnippet = GetVideoDecodingSnippet();
                                 }
                                 break;
                         }
@@ -635,7 +635,7 @@ namespace qb_media_composer
                                     encodingSnippet = $"{SEEKABLE_MOVFLAGS_AND_GOP}{GetVideoEncodingSnippet(8f)}";
                                     if (Path.GetExtension(inputFile).ToLower() == ".mp4") // <-- Means NOT only processing for WL editor play
                                     {
-                                        decodingSnippet = GetVideoDecodingSnippet(mapNegativeOnePtsToZero: true);
+                                        decodingSnippet = GetVideoDecodingSnippet();
                                     }
                                 }
                                 else
@@ -659,7 +659,7 @@ namespace qb_media_composer
                     isRendererRegistered = true;
 
                     string outputArg = QuoteArgument(targetFolder + name + extension);
-                    Task<FFMpegResult> taskResult = RunFFMPEG(inputArg, output: outputArg);
+                    Task<FFMpegResult> taskResult = RunFFMPEG(inputArg, outputArg);
                     Task.WaitAll(new Task[] { taskResult });
                     m_objActiveRenders.TryRemove(key: "TrimMediaFile", out _);
                     isRendererRegistered = false;

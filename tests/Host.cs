@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Web.Script.Serialization;
+using Xunit;
+
+// The tests share one composer instance and its renderer keys, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Calls the composer through DllBridge as a host does: loaded once by name from the plugins
+    /// folder, then called with JSON.
+    /// </summary>
+    static class Host
+    {
+        public const string Instance = "composer";
+        public static readonly string Plugins = Path.GetDirectoryName(typeof(Host).Assembly.Location);
+        public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+
+        static Host()
+        {
+            DllBridge.DllBridge.LoadDllAssemblies("qb_media_composer.dll", s => { });
+            DllBridge.DllBridge.CreateInstance("qb_media_composer", "qb_media_composer.QbMediaComposer", Instance);
+        }
+
+        public static Calls Invoke(string method, object args, string instance = Instance)
+        {
+            var calls = new Calls();
+            DllBridge.DllBridge.Invoke(instance, method, args as string ?? Json.Serialize(args), s => calls.Return = s, calls.Callbacks.Add);
+            return calls;
+        }
+
+        public static Calls InvokeMethod(string method, object args)
+        {
+            var calls = new Calls();
+            DllBridge.DllBridge.InvokeMethod(Instance, method, args as string ?? Json.Serialize(args),
+                (s1, s2, s3, s4, s5, s6) => calls.Return = s1,
+                (s1, s2, s3, s4, s5, s6) => calls.Callbacks.Add(Json.Serialize(new[] { s1, s2, s3, s4, s5, s6 })),
+                (s1, s2, s3, s4, s5, s6) => calls.Successes.Add(Json.Serialize(new[] { s1, s2, s3, s4, s5, s6 })));
+            return calls;
+        }
+
+        /// <summary>The late callback of Invoke, parsed as JSON.</summary>
+        public static Dictionary<string, object> Result(string method, object args, int seconds = 120)
+        {
+            return Invoke(method, args).NextObject(seconds);
+        }
+    }
+
+    class Calls
+    {
+        public string Return;
+        /// <summary>Invoke's callback, or InvokeMethod's first (error) callback as a JSON array of its six slots.</summary>
+        public readonly BlockingCollection<string> Callbacks = new BlockingCollection<string>();
+        public readonly BlockingCollection<string> Successes = new BlockingCollection<string>();
+
+        public string Next(int seconds = 120)
+        {
+            Assert.True(Callbacks.TryTake(out string s, seconds * 1000), "no callback within " + seconds + " s");
+            return s;
+        }
+
+        public Dictionary<string, object> NextObject(int seconds = 120)
+        {
+            return (Dictionary<string, object>)Host.Json.DeserializeObject(Next(seconds));
+        }
+
+        public object[] NextArray(int seconds = 120)
+        {
+            return (object[])Host.Json.DeserializeObject(Next(seconds));
+        }
+    }
+
+    /// <summary>Test media, made once with the machine's ffmpeg.</summary>
+    static class Media
+    {
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "qb_media_composer_tests") + "/";
+
+        /// <summary>A 3 s 320x240 h264/aac mp4 at 25 fps.</summary>
+        public static string Video => Make("video.mp4", "-f lavfi -i testsrc=s=320x240:r=25:d=3 -f lavfi -i sine=f=440:d=3 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest");
+
+        public static string Make(string name, string ffmpegArgs)
+        {
+            string path = Folder + name;
+            if (!File.Exists(path))
+            {
+                Directory.CreateDirectory(Folder);
+                var process = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + ffmpegArgs + " \"" + path + "\"") { UseShellExecute = false });
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+            return path;
+        }
+
+        /// <summary>A new empty folder for one test's output, ending with a slash.</summary>
+        public static string NewFolder(string name)
+        {
+            string folder = Folder + name + "/";
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+    }
+}
