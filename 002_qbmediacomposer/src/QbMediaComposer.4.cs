@@ -179,7 +179,7 @@ namespace qb_media_composer {
 
                             var command = " " + decoder + " -i \"" + localFileAbsPath + "\" -movflags faststart+frag_keyframe -g 30 " + parms + " -r 30";
                             ExternalMessage(command);
-                            var task2 = RunFFMPEG(command, "\"" + localFileAbsPath.Replace(".mp4", "_f.mp4") + "\"");
+                            var task2 = RunFFMPEG(command, "\"" + fragmentedFilePath + "\"");
                             Task.WaitAll(task2);
                             if (VERBOSE_MODE) Console.WriteLine("Done");
 

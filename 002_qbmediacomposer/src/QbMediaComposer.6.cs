@@ -306,6 +306,9 @@ namespace qb_media_composer
 
                 process.Exited += (sender, args) =>
                 {
+                    // Exited can be raised before the redirected output has all been read; the
+                    // parameterless WaitForExit waits for the end of that output.
+                    process.WaitForExit();
                     try
                     {
                         // The log file is read back only when nothing was captured from the pipes.
@@ -457,6 +460,7 @@ namespace qb_media_composer
                 // still land before the result is read.
                 process.Exited += async (sender, args) =>
                 {
+                    process.WaitForExit();
                     try
                     {
                         if (result.output.Trim() == string.Empty)
@@ -565,6 +569,7 @@ namespace qb_media_composer
 
                 process.Exited += (sender, args) =>
                 {
+                    process.WaitForExit();
                     Console.WriteLine(@"Process exited");
                     if (!string.IsNullOrEmpty(result.output)) SendFFmpegLog(result.output);
                     if (!string.IsNullOrEmpty(result.errorOutput)) SendFFmpegLog(result.errorOutput);

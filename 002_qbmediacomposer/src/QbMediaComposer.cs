@@ -544,7 +544,7 @@ namespace qb_media_composer
                     File.WriteAllLines(tempConcatFilePath, new[]
                     {
                         "file '" + inputFile.Replace("'", "'\\''") + "'",
-                        "file '" + outroRelPath.Replace("'", "'\\''") + "'"
+                        "file '" + Path.Combine(FFMPEG_WORKING_DIR_PATH ?? Path.Combine(APP_PATH, "plugins"), outroRelPath).Replace("'", "'\\''") + "'"
                     });
                     string inputArg = $"-f concat -safe 0 -i \"{tempConcatFilePath}\" -c copy ";
                     ExternalMessage(inputArg);

@@ -947,7 +947,7 @@ namespace qb_media_composer
                         .Chain(FixPresentationTimestamp())
                         .Output(videoInputName));
 
-                    this.preConcatFilterGraph.Add(FFMpegFilter.Name("trim").Input("tranOut").AddNamedArgument("start", transitionDurationInSeconds)
+                    this.preConcatFilterGraph.Add(FFMpegFilter.Name("trim").Input("tranOut").AddNamedArgument("start", durationInSeconds - transitionDurationInSeconds - this.previousTransitionTimeInSeconds)
                         .Chain(FFMpegFilter.Name("fade").AddNamedArgument("t", "out")
                             .AddNamedArgument("alpha", 1.0f)).Chain(FixPresentationTimestamp())
                         .Output("tranOut"));
@@ -965,6 +965,13 @@ namespace qb_media_composer
                 this.totalElapsedVideo += durationInSeconds - transitionDurationInSeconds;
 
             });
+
+            if (this.inputs.Count > 1)
+            {
+                // A transition adds its overlay to the video concat and crossfades two audio inputs into one.
+                this.videoConcatFilter.arguments[0] = this.videoConcatFilter.inputs.Count.ToString();
+                this.audioConcatFilter.arguments[0] = this.audioConcatFilter.inputs.Count.ToString();
+            }
 
             this.filters.ForEach(delegate(FilterInfo filterInfo) {
                 switch (filterInfo.filterType) {
@@ -1442,7 +1449,7 @@ namespace qb_media_composer
                 .Chain(FixPresentationTimestamp())
                 .Output(videoInputName));
 
-            this.preConcatFilterGraph.Add(FFMpegFilter.Name("overlay").Input("transOut").Input("transIn")
+            this.preConcatFilterGraph.Add(FFMpegFilter.Name("overlay").Input("tranOut").Input("transIn")
                     .Output(string.Format("trans{0}", this.currentInputIndex)));
 
             this.videoConcatFilter.Input(string.Format("trans{0}", this.currentInputIndex));
@@ -1733,7 +1740,7 @@ namespace qb_media_composer
             Action restorePostAction = restore.Item2;
 
             filterGraph.Add(FFMpegFilter.Name("loop").Input("post_freeze").AddNamedArgument("size", 1).AddNamedArgument("loop", delta.ToString()).Output("post_freeze"));
-            filterGraph.Add(filterChain);
+            filterGraph.Add(filterChain.Output("freeze"));
             restorePostAction.Invoke();
 
             if (!noAudio) {
@@ -2368,7 +2375,7 @@ namespace qb_media_composer
 
         private void AddWatermarkFilter(FilterInfo filterInfo)
         {
-            FFMpegFilterGraph otherFiltersGraph = GenerateWatermark(this.resolution, filterInfo, this.inputsSection, this.currentInputIndex);
+            FFMpegFilterGraph otherFiltersGraph = GenerateWatermark(this.resolution, filterInfo, this.inputsSection, this.currentInputIndex++);
             this.stickerOverlayFilterGraph.Add(otherFiltersGraph.ToString());
         }
 
