@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
-# Installs what is missing, builds both parts, the example host and the tests into plugins/,
-# then runs the tests under Mono.
+# Installs what is missing (Mono and ffmpeg, the npm package of the stand-ins), builds both parts,
+# the example host and the tests into plugins/, then runs the tests under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
 if ! command -v mono >/dev/null || ! command -v ffmpeg >/dev/null; then
   apt-get update && apt-get install -y mono-complete ffmpeg
 fi
+npm ci
 dotnet build tests/Tests.csproj
 dotnet build example/Example.csproj
 MONO_IOMAP=all mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" plugins/Tests.dll -noshadow

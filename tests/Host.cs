@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -23,6 +24,8 @@ namespace Tests
 
         static Host()
         {
+            // The composer's temp folder, where it caches some results, starts empty.
+            if (Directory.Exists(Path.GetTempPath() + "MedalTemp")) Directory.Delete(Path.GetTempPath() + "MedalTemp", true);
             DllBridge.DllBridge.LoadDllAssemblies("qb_media_composer.dll", s => { });
             DllBridge.DllBridge.CreateInstance("qb_media_composer", "qb_media_composer.QbMediaComposer", Instance);
         }
@@ -94,6 +97,32 @@ namespace Tests
                 Assert.Equal(0, process.ExitCode);
             }
             return path;
+        }
+
+        /// <summary>ffprobe's csv values of the entries, e.g. "stream=width,height".</summary>
+        public static string Probe(string path, string entries)
+        {
+            return Run("ffprobe", "-v error -show_entries " + entries + " -of csv=p=0 \"" + path + "\"").Trim();
+        }
+
+        public static string Run(string program, string arguments)
+        {
+            return System.Text.Encoding.UTF8.GetString(RunBytes(program, arguments));
+        }
+
+        public static byte[] RunBytes(string program, string arguments)
+        {
+            var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+            var output = new MemoryStream();
+            process.StandardOutput.BaseStream.CopyTo(output);
+            process.WaitForExit();
+            return output.ToArray();
+        }
+
+        /// <summary>The alpha values of the picture's pixels at the points.</summary>
+        public static int[] Alpha(string picture, params (int x, int y)[] points)
+        {
+            return points.Select(p => (int)RunBytes("ffmpeg", "-v error -i \"" + picture + "\" -vf alphaextract,crop=1:1:" + p.x + ":" + p.y + " -f rawvideo -")[0]).ToArray();
         }
 
         /// <summary>A new empty folder for one test's output, ending with a slash.</summary>

@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Jobs that run ffmpeg, ffprobe or mp4info, through DllBridge on media made with ffmpeg.</summary>
+    public class MediaJobTests
+    {
+        internal const string Font = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+
+        internal static string Clip(string fullPath, string clipType, int end, int transitionToNextDuration = 0, params object[] vfx)
+        {
+            return Host.Json.Serialize(new { fullPath, clipType, start = 0, end, width = 320, height = 240, audioVolume = 1, isSilent = false, transitionToNextDuration, frameRate = 25, vfx });
+        }
+
+        /// <summary>A filter's JSON: the defaults below, with the given properties set over them.</summary>
+        internal static string Filter(string filterType, object fields = null)
+        {
+            var filter = new Dictionary<string, object> { ["filterType"] = filterType, ["start"] = 0, ["end"] = 1000, ["x"] = 0, ["y"] = 0, ["scale"] = new { x = 1, y = 1 }, ["opacity"] = 1, ["audioVolume"] = 0 };
+            foreach (var property in fields?.GetType().GetProperties() ?? new System.Reflection.PropertyInfo[0]) filter[property.Name] = property.GetValue(fields);
+            return Host.Json.Serialize(filter);
+        }
+
+        internal static string Watermark => Filter("watermark", new { end = 3000, x = 20, y = 20, scale = new { x = 200, y = 60 }, text = "\nWATERMARK", path = Font, extraOption1 = "ffffff", extraOption2 = "2", extraOption3 = "000000", extraOption4 = "000000", extraOption5 = "2", extraOption6 = "40" });
+
+        internal static string Image => Media.Make("image.png", "-f lavfi -i testsrc2=s=64x64 -frames:v 1");
+
+        internal static string Sfx => Media.Make("sfx.mp3", "-f lavfi -i sine=f=880:d=2");
+
+        static void AssertRendered(Dictionary<string, object> result)
+        {
+            Assert.Null(result["error"]);
+            Assert.All(((string)result["file"]).Split(new[] { "|||" }, 0), file => Assert.True(File.Exists(file), "no file " + file));
+        }
+
+        [Fact]
+        public void CreateRichHighlight_RendersClipsTransitionsFiltersAndCrop()
+        {
+            string folder = Media.NewFolder("rich");
+            var result = Host.Result("CreateRichHighlight_Async", new
+            {
+                inputJsons = new[]
+                {
+                    Clip(Media.Video, "video", 2000, 500, new { filterType = "freeze-frame", start = 500, duration = 500 }),
+                    Clip(Image, "image", 1000),
+                    Clip("red", "color", 1000),
+                },
+                filterJsons = new[]
+                {
+                    Filter("text", new { start = 200, end = 1500, x = 320, y = 240, text = "Hello\nWorld", path = Font, extraOption1 = "ffffff", extraOption2 = "ff0000", extraOption4 = "300", extraOption5 = "100", extraOption6 = "30" }),
+                    Filter("sticker", new { start = 100, end = 1500, x = 100, y = 100, scale = new { x = 100, y = 100 }, path = Image }),
+                    Watermark,
+                    Filter("sfx", new { start = 500, end = 1500, path = Sfx, audioVolume = 0.5 }),
+                    Filter("matrix"),
+                },
+                resolution = "320x240",
+                canvasResolution = "640x480",
+                cropBox = Host.Json.Serialize(new { display = "crop", x = 0.1, y = 0.1, width = 0.8, height = 0.8 }),
+                targetFolder = folder,
+                targetFileName = "rich",
+                bitrateFactor = 2,
+            });
+
+            AssertRendered(result);
+            Assert.Equal(folder + "rich.mp4", result["file"]);
+            Assert.Equal("256,192", Media.Probe(folder + "rich.mp4", "stream=width,height -select_streams v"));
+            Assert.Equal("aac", Media.Probe(folder + "rich.mp4", "stream=codec_name -select_streams a"));
+            Assert.InRange(double.Parse(Media.Probe(folder + "rich.mp4", "format=duration")), 3.9, 4.1);
+        }
+
+        [Fact]
+        public void GenerateWatermark_DrawsThePicture()
+        {
+            string folder = Media.NewFolder("watermark");
+            var result = Host.Result("GenerateWatermark_Async", new { filterJson = Watermark, targetFolder = folder, targetFile = "wm.png" });
+
+            AssertRendered(result);
+            Assert.Equal("240,140,rgba", Media.Probe(folder + "wm.png", "stream=width,height,pix_fmt"));
+        }
+
+        [Fact]
+        public void ConcatVideoOutro_AppendsTheOutro()
+        {
+            string folder = Media.NewFolder("outro");
+            string input = Media.Make("hd.mp4", "-f lavfi -i testsrc=s=1920x1080:r=30:d=1 -f lavfi -i sine=d=1:r=48000 -ac 2 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest");
+
+            var result = Host.Result("ConcatVideoOutro_Async", new { inputFile = input, outro = 1, targetFolder = folder, targetFile = "outro.mp4" });
+
+            AssertRendered(result);
+            Assert.InRange(double.Parse(Media.Probe(folder + "outro.mp4", "format=duration")), 1.9, 2.1);
+        }
+
+        [Fact]
+        public void DownscaleMediaFile_FitsAnMp4IntoTheBox()
+        {
+            string folder = Media.NewFolder("downscale");
+            var result = Host.Result("DownscaleMediaFile_Async", new { inputFile = Media.Video, targetFolder = folder, targetFile = "down.mp4", resolution = "160x90" });
+
+            AssertRendered(result);
+            Assert.Equal("160,90", Media.Probe(folder + "down.mp4", "stream=width,height -select_streams v"));
+        }
+
+        [Fact]
+        public void RecordVideoFromInputDevices_RecordsForTheDuration()
+        {
+            string folder = Media.NewFolder("record_devices");
+            var result = Host.Result("RecordVideoFromInputDevices_Async", new { videoDevice = "Camera", audioDevice = "Microphone", resolution = "320x240", fps = "25", targetFolder = folder, duration = 1 });
+
+            AssertRendered(result);
+            Assert.Equal("video,320,240\naudio", Media.Probe(folder + "record.mp4", "stream=codec_type,width,height").Replace("\r", ""));
+            Assert.InRange(double.Parse(Media.Probe(folder + "record.mp4", "format=duration")), 0.9, 1.1);
+        }
+
+        [Fact]
+        public void RecordVideoFromWindow_RecordsUntilStopRender()
+        {
+            string folder = Media.NewFolder("record_window");
+            string pid = Host.Invoke("RecordVideoFromWindow_Async", new { windowTitle = "Game", videoSize = "320x240", offsetX = 0, offsetY = 0, audioDevice = "Microphone", targetFolder = folder }).Next();
+            Thread.Sleep(1500);
+
+            Assert.Equal("cancelled", Host.Invoke("StopRender_Async", new { pid }).Next());
+            Assert.Equal("320,240", Media.Probe(folder + "record.mp4", "stream=width,height -select_streams v"));
+        }
+
+        [Fact]
+        public void GenerateGreenScreenVideoPreview_KeysOutTheGreen()
+        {
+            string video = Media.Make("green.mp4", "-f lavfi -i color=c=0x06ff07:s=320x240:r=25:d=1 -vf drawbox=x=110:y=70:w=100:h=100:c=red:t=fill -c:v libx264 -pix_fmt yuv420p");
+
+            var result = Host.Result("GenerateGreenScreenVideoPreview_Async", new { mediaFullPath = video, color = "06ff07", timingInMs = 500 });
+
+            AssertRendered(result);
+            // The green corner is keyed out, the red box in the middle is kept.
+            Assert.Equal(new[] { 0, 255 }, Media.Alpha((string)result["file"], (0, 0), (160, 120)));
+        }
+
+        [Fact]
+        public void GenerateTransparentWebmFromGreenScreenVideo_WritesTheWebmAndSecondaryOutputs()
+        {
+            string folder = Media.NewFolder("transparent");
+            var result = Host.Result("GenerateTransparentWebmFromGreenScreenVideo_Async", new { mediaFullPath = Media.Video, fullTargetPath = folder + "keyed.webm", color = "06ff07", fromInMS = 0, toInMS = 1000, withAudio = true, withSecondaryOutputs = true });
+
+            AssertRendered(result);
+            Assert.Equal(new[] { "keyed.gif", "keyed.mp4", "keyed.webm" }, ((string)result["file"]).Split(new[] { "|||" }, 0).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Equal("vp9", Media.Probe(folder + "keyed.webm", "stream=codec_name -select_streams v"));
+        }
+
+        [Fact]
+        public void GenerateWaveform_DrawsThePicture()
+        {
+            var result = Host.Result("GenerateWaveform_Async", new { mediaFullPath = Media.Video, width = 300, height = 60, color = "0x3399ff", fromInMS = 0, toInMS = 2000 });
+
+            AssertRendered(result);
+            Assert.Equal("300,60", Media.Probe((string)result["file"], "stream=width,height"));
+        }
+
+        [Fact]
+        public void GenerateResponsiveWaveform_DrawsTheInputsInOnePicture()
+        {
+            var result = Host.Result("GenerateResponsiveWaveform_Async", new { inputJsons = new[] { Clip(Media.Video, "video", 2000), Clip(Sfx, "video", 1000) }, mediaFullPath = Media.Video, width = 300, height = 60, color = "0xff9933", fromInMS = 0, toInMS = 3000 });
+
+            AssertRendered(result);
+            Assert.Contains("[0:a][1:a] concat=2:0:1 [aud]", (string)result["command"]);
+            Assert.Equal("300,60", Media.Probe((string)result["file"], "stream=width,height"));
+        }
+
+        [Fact]
+        public void CreateThumbnailAtlas_TilesTheKeyFrames()
+        {
+            string video = Media.Make("keyframes.mp4", "-f lavfi -i testsrc=s=320x240:r=25:d=5 -c:v mpeg4 -g 25");
+
+            Calls calls = Host.Invoke("CreateThumbnailAtlas_Async", new { videoFullPath = video, targetFileName = "atlas", thumbnailWidth = 80, thumbnailHeight = 60 });
+            var result = calls.NextObject();
+
+            Assert.True(Guid.TryParse(calls.Return, out _));
+            AssertRendered(result);
+            Assert.Equal("{\"columns\":3,\"rows\":3,\"timestamps\":[0,1,2,3,4]}", result["metadata"]);
+            Assert.Equal("240,180", Media.Probe((string)result["file"], "stream=width,height"));
+        }
+
+        [Fact]
+        public void CreateThumbnails_WritesOnePerInterval()
+        {
+            string folder = Media.NewFolder("thumbnails");
+            Calls calls = Host.InvokeMethod("CreateThumbnails_Async", new { sourceVideoFullPath = Media.Video, targetFolder = folder, targetFileName = "thumb_%03d.jpg", frequencyInSeconds = 1, targetWidth = 80 });
+
+            Assert.Equal(new object[] { "true", "3", "null", "null", "null", "null" }, calls.NextArray());
+            Assert.Equal(new[] { "thumb_001.jpg", "thumb_002.jpg", "thumb_003.jpg" }, Directory.GetFiles(folder, "*.jpg").Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Equal("80,60", Media.Probe(folder + "thumb_001.jpg", "stream=width,height"));
+        }
+
+        [Fact]
+        public void PreloadAsset_DownloadsAndConvertsToAFragmentedMp4()
+        {
+            string folder = Media.NewFolder("preload");
+            string clip = Media.Make("clip.mov", "-f lavfi -i testsrc=s=320x240:r=25:d=1 -c:v libx264 -pix_fmt yuv420p");
+            using (Server server = new Server(Media.Folder))
+            {
+                var result = Host.Invoke("PreloadAsset_Async", new { assetPath = server.Url + "clip.mov", localFileName = "clip.mp4", targetFolder = folder }).Next();
+
+                Assert.Equal(folder + "clip_f.mp4", result);
+            }
+            Assert.Contains("\"fragments\": true", Media.Run(Host.Plugins + "/mp4info.exe", "--fast --format json \"" + folder + "clip_f.mp4\""));
+        }
+
+        [Fact]
+        public void GetBinaryFile_ReadsAFragmentedFile_AtOnceOrStreamed()
+        {
+            string fragmented = Media.Make("fragmented.mp4", "-f lavfi -i testsrc=s=320x240:r=25:d=1 -f lavfi -i sine=d=1 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest -movflags frag_keyframe+empty_moov+default_base_moof");
+            byte[] bytes = File.ReadAllBytes(fragmented);
+
+            object[] whole = Host.Invoke("GetBinaryFile_Async", new { filePath = fragmented, offset = 0, limit = 100 }).NextArray();
+            Assert.Equal(true, whole[0]);
+            Assert.Equal(string.Join(",", bytes), whole[1]);
+            Assert.Matches("^video/mp4; codecs=\"avc1\\.[0-9a-f]{6},mp4a\\.40\\.2\"$", (string)whole[2]);
+            Assert.Equal(bytes.Length, whole[3]);
+            Assert.Equal(new object[] { false, "File isn't fragmented", false, File.ReadAllBytes(Media.Video).Length }, Host.Invoke("GetBinaryFile_Async", new { filePath = Media.Video, offset = 0, limit = 100 }).NextArray());
+
+            Calls buffers = Host.InvokeMethod("ListenToFileBuffer_Async", "{}");
+            object[] start = Host.Invoke("GetBinaryFile2_Async", new { filePath = fragmented, bufferSize = 1000 }).NextArray();
+            Assert.Equal(new object[] { true, whole[2], bytes.Length }, start);
+            Assert.True(buffers.Successes.TryTake(out string first, 10000));
+            Assert.Equal(new object[] { fragmented, "0", "1000", string.Join(",", bytes.Take(1000)), "null", "null" }, (object[])Host.Json.DeserializeObject(first));
+
+            Host.Invoke("StopGetBinaryFile_Async", new { filePath = fragmented }).Next();
+            Thread.Sleep(200);
+            while (buffers.Successes.TryTake(out _)) { }
+            Thread.Sleep(200);
+            Assert.Empty(buffers.Successes);
+        }
+    }
+
+    /// <summary>Serves a folder's files over HTTP on 127.0.0.1.</summary>
+    sealed class Server : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        public readonly string Url;
+
+        public Server(string folder)
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        string path = Path.Combine(folder, context.Request.Url.AbsolutePath.TrimStart('/'));
+                        if (File.Exists(path))
+                        {
+                            byte[] content = File.ReadAllBytes(path);
+                            context.Response.ContentLength64 = content.Length;
+                            context.Response.OutputStream.Write(content, 0, content.Length);
+                        }
+                        else
+                        {
+                            context.Response.StatusCode = 404;
+                        }
+                        context.Response.Close();
+                    }
+                    catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+    }
+}
