@@ -9,4 +9,4 @@ fi
 npm ci
 dotnet build tests/Tests.csproj
 dotnet build example/Example.csproj
-MONO_IOMAP=all mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" plugins/Tests.dll -noshadow
+MONO_IOMAP=all mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" plugins/Tests.dll -noshadow -noappdomain

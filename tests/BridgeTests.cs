@@ -91,7 +91,7 @@ namespace Tests
         [Fact]
         public void Init_ReadsSettingsFromJson_AndItsEncoderProbeEndsOnSoftware()
         {
-            DllBridge.DllBridge.CreateInstance("qb_media_composer", "qb_media_composer.QbMediaComposer", "init");
+            Host.NewInstance("init");
             Host.Invoke("SetEncoder_Async", new { p_strEncoder = "intel" }, "init").Next();
 
             Assert.Equal("", Host.Invoke("Init_Async", new { fromElectron = true, editorResourcesFullPath = "/editor/resources" }, "init").Next());
@@ -104,7 +104,7 @@ namespace Tests
         [Fact]
         public void SetEncoder_TakesAValidOption_AndRefusesAnInvalidOne()
         {
-            DllBridge.DllBridge.CreateInstance("qb_media_composer", "qb_media_composer.QbMediaComposer", "encoder");
+            Host.NewInstance("encoder");
 
             Assert.Contains("Invalid hardware option: gpu", Host.Invoke("SetEncoder_Async", new { p_strEncoder = "gpu" }, "encoder").Next());
             Assert.Equal("software", Host.Invoke("GetEncoder_Async", "{}", "encoder").Next());

@@ -27,7 +27,14 @@ namespace Tests
             // The composer's temp folder, where it caches some results, starts empty.
             if (Directory.Exists(Path.GetTempPath() + "MedalTemp")) Directory.Delete(Path.GetTempPath() + "MedalTemp", true);
             DllBridge.DllBridge.LoadDllAssemblies("qb_media_composer.dll", s => { });
-            DllBridge.DllBridge.CreateInstance("qb_media_composer", "qb_media_composer.QbMediaComposer", Instance);
+            NewInstance(Instance);
+        }
+
+        /// <summary>Another composer instance, created as the host creates one.</summary>
+        public static string NewInstance(string name)
+        {
+            DllBridge.DllBridge.CreateInstance("qb_media_composer", "qb_media_composer.QbMediaComposer", name);
+            return name;
         }
 
         public static Calls Invoke(string method, object args, string instance = Instance)
@@ -37,10 +44,10 @@ namespace Tests
             return calls;
         }
 
-        public static Calls InvokeMethod(string method, object args)
+        public static Calls InvokeMethod(string method, object args, string instance = Instance)
         {
             var calls = new Calls();
-            DllBridge.DllBridge.InvokeMethod(Instance, method, args as string ?? Json.Serialize(args),
+            DllBridge.DllBridge.InvokeMethod(instance, method, args as string ?? Json.Serialize(args),
                 (s1, s2, s3, s4, s5, s6) => calls.Return = s1,
                 (s1, s2, s3, s4, s5, s6) => calls.Callbacks.Add(Json.Serialize(new[] { s1, s2, s3, s4, s5, s6 })),
                 (s1, s2, s3, s4, s5, s6) => calls.Successes.Add(Json.Serialize(new[] { s1, s2, s3, s4, s5, s6 })));
@@ -48,7 +55,7 @@ namespace Tests
         }
 
         /// <summary>The late callback of Invoke, parsed as JSON.</summary>
-        public static Dictionary<string, object> Result(string method, object args, int seconds = 120)
+        public static Dictionary<string, object> Result(string method, object args, int seconds = 60)
         {
             return Invoke(method, args).NextObject(seconds);
         }
@@ -61,18 +68,18 @@ namespace Tests
         public readonly BlockingCollection<string> Callbacks = new BlockingCollection<string>();
         public readonly BlockingCollection<string> Successes = new BlockingCollection<string>();
 
-        public string Next(int seconds = 120)
+        public string Next(int seconds = 60)
         {
             Assert.True(Callbacks.TryTake(out string s, seconds * 1000), "no callback within " + seconds + " s");
             return s;
         }
 
-        public Dictionary<string, object> NextObject(int seconds = 120)
+        public Dictionary<string, object> NextObject(int seconds = 60)
         {
             return (Dictionary<string, object>)Host.Json.DeserializeObject(Next(seconds));
         }
 
-        public object[] NextArray(int seconds = 120)
+        public object[] NextArray(int seconds = 60)
         {
             return (object[])Host.Json.DeserializeObject(Next(seconds));
         }

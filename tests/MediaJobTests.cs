@@ -233,6 +233,42 @@ namespace Tests
             Thread.Sleep(200);
             Assert.Empty(buffers.Successes);
         }
+
+        /// <summary>A video whose second audio track is a tone with a changing level, shifted by the seconds.</summary>
+        static string SyncVideo(string name, double shift)
+        {
+            string level = "0.5*sin(2*PI*440*t)*(0.1+0.9*abs(sin(PI*(t+" + shift + ")*0.9)*sin(PI*(t+" + shift + ")*2.3)))";
+            return Media.Make(name, "-f lavfi -i testsrc=s=160x120:r=25:d=5 -f lavfi -i sine=d=5:r=48000 -f lavfi -i \"aevalsrc='" + level + "':s=48000:d=5\" -map 0:v -map 1:a -map 2:a -c:v libx264 -pix_fmt yuv420p -c:a aac -b:a 192k");
+        }
+
+        [Fact]
+        public void SyncVideoFilesByAudioHistogram_FindsTheOffset_AndItsTestVariantTheCommand()
+        {
+            // 48 AAC frames of 1024 samples at 48 kHz: the first video's second track is that far ahead.
+            string ahead = SyncVideo("sync_ahead.mp4", 1.024), behind = SyncVideo("sync_behind.mp4", 0);
+
+            object[] result = Host.Invoke("SyncVideoFilesByAudioHistogram_Async", new { input1 = ahead, input2 = behind }).NextArray();
+            Assert.Equal(true, result[0]);
+            Assert.Equal(false, ((Dictionary<string, object>)result[1])["isTrimmed"]);
+            Assert.Equal(true, ((Dictionary<string, object>)result[2])["isTrimmed"]);
+            Assert.InRange((int)((Dictionary<string, object>)result[2])["seekInMS"], 1000, 1050);
+
+            object[] test = Host.Invoke("TestSyncVideoFilesByAudioHistogram_Async", new { input1 = ahead, input2 = behind }).NextArray();
+            Assert.Equal(behind, test[0]);
+            Assert.Matches("^-i \"" + ahead + "\" -ss 1\\.0[0-9]* -i \"" + behind + "\" -map 1:v -map 0:a:2 ", (string)test[2]);
+        }
+
+        [Fact]
+        public void CheckForSpeech_FindsWhereTheSoundStartsAndEnds()
+        {
+            string audio = Media.Make("speech.wav", "-f lavfi -i \"aevalsrc='if(between(t,1,2),0.5*sin(2*PI*440*t),0)':s=44100:d=3\"");
+
+            var result = Host.Result("CheckForSpeech_Async", new { fullFilePath = audio, lowpass = 3000, highpass = 200, silenceDuration = "0.5", noiseLevel = "-50dB" });
+
+            Assert.InRange((int)result["earliestSpeechStartMS"], 950, 1050);
+            Assert.InRange((int)result["latestSpeechEndMS"], 1950, 2050);
+            Assert.InRange((decimal)result["silencePercentage"], 0.6m, 0.7m);
+        }
     }
 
     /// <summary>Serves a folder's files over HTTP on 127.0.0.1.</summary>

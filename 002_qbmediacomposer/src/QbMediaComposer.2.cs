@@ -250,7 +250,10 @@ namespace qb_media_composer
 
         public void SyncVideoFilesByAudioHistogram_Async(string jsonString, Action<object> callback)
         {
-            throw new Exception("TODO IMPLEMENT async variant");
+            Dictionary<string, Object> obj = getJsonObj(jsonString);
+            string input1 = obj["input1"].ToString();
+            string input2 = obj["input2"].ToString();
+            SyncVideoFilesByAudioHistogram(input1, input2, (s1, s2, s3) => callback(new[] { s1, s2, s3 }));
         }
 
         public void SyncVideoFilesByAudioHistogram(string input1, string input2, Action<object, object, object> callback)
@@ -260,7 +263,10 @@ namespace qb_media_composer
 
         public void TestSyncVideoFilesByAudioHistogram_Async(string jsonString, Action<object> callback)
         {
-            throw new Exception("TODO IMPLEMENT async variant");
+            Dictionary<string, Object> obj = getJsonObj(jsonString);
+            string input1 = obj["input1"].ToString();
+            string input2 = obj["input2"].ToString();
+            TestSyncVideoFilesByAudioHistogram(input1, input2, (s1, s2, s3) => callback(new[] { s1, s2, s3 }));
         }
         public void TestSyncVideoFilesByAudioHistogram(string input1, string input2, Action<object, object, object> callback)
         {
@@ -392,7 +398,13 @@ namespace qb_media_composer
         }
         public void CheckForSpeech_Async(string jsonString, Action<object> callback)
         {
-            throw new Exception("TODO IMPLEMENT async variant");
+            Dictionary<string, Object> obj = getJsonObj(jsonString);
+            string fullFilePath = obj["fullFilePath"].ToString();
+            int lowpass = Int32.Parse(obj["lowpass"].ToString());
+            int highpass = Int32.Parse(obj["highpass"].ToString());
+            string silenceDuration = obj["silenceDuration"].ToString();
+            string noiseLevel = obj["noiseLevel"].ToString();
+            CheckForSpeech(fullFilePath, lowpass, highpass, silenceDuration, noiseLevel, callback);
         }
         /// <summary>
         /// Runs a bandpass filter (lowpass, then highpass) followed by silencedetect, and derives

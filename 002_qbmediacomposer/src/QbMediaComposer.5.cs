@@ -33,10 +33,12 @@ namespace qb_media_composer
             if (OnFFmpegRenderProgress != null)
             {
                 var value = RichMediaComposition.LERP(a, b, t);
-                // Progress is raised asynchronously and is not awaited. BeginInvoke on a delegate
-                // needs a single subscriber, or it throws when more than one handler is attached.
-                OnFFmpegRenderProgress?.BeginInvoke(id, value,
-                    OnFFmpegRenderProgress.EndInvoke, null);
+                // Progress is raised asynchronously and is not awaited, to each subscriber on its
+                // own, as BeginInvoke takes a delegate with a single subscriber.
+                foreach (Action<object, object> singleCallback in OnFFmpegRenderProgress.GetInvocationList())
+                {
+                    singleCallback.BeginInvoke(id, value, new AsyncCallback(singleCallback.EndInvoke), null);
+                }
             }
         }
 

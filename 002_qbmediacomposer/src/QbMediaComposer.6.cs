@@ -660,6 +660,9 @@ namespace qb_media_composer
             }
         }
 
+        /// <summary>Raises OnTimedEvent every second once the event has a listener.</summary>
+        private readonly Timer timedEventTimer = new Timer(1000);
+
         /// <summary>
         /// Both jsonString and callback are unused here. Every call adds another handler, so
         /// repeated calls send each timed event to callback2 more than once.
@@ -667,6 +670,7 @@ namespace qb_media_composer
         public void ListenToTimedEvent_Async(string jsonString, Action<object, object, object, object, object, object> callback, Action<object, object, object, object, object, object> callback2)
         {
             OnTimedEvent += (p1) => callback2("timed event " + p1, null, null, null, null, null);
+            timedEventTimer.Start();
         }
     }
 }

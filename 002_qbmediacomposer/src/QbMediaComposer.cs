@@ -65,6 +65,8 @@ namespace qb_media_composer
             CultureInfo.DefaultThreadCurrentCulture = serializationSafeCultureInfo;
             Thread.CurrentThread.CurrentCulture = serializationSafeCultureInfo;
 
+            timedEventTimer.Elapsed += (sender, e) => OnTimedEvent?.Invoke(e.SignalTime);
+
             this.runtimeIssueDescriptors = new List<FFMpegRuntimeIssueDescriptor>();
             this.runtimeIssueDescriptors.Add(new FFMpegRuntimeIssueDescriptor
             {
@@ -77,6 +79,29 @@ namespace qb_media_composer
 
         private void subscribeToAllEvents()
         {
+            sendMessage += message => recordProgress("sendMessage", message);
+            OnFFmpegLog += log => recordProgress("OnFFmpegLog", log);
+            OnProcessingProgress += progress => recordProgress("OnProcessingProgress", progress);
+            OnFileBuffer += (filePath, from, to, buffer) => recordProgress(filePath.ToString(), new[] { from, to, buffer });
+            OnFFmpegRenderProgress += (id, progress) => recordProgress(id.ToString(), progress);
+            OnMediaDownloadProgress += (source, percentage) => recordProgress(source.ToString(), percentage);
+            OnTimedEvent += signalTime => recordProgress("OnTimedEvent", signalTime);
+            timedEventTimer.Start();
+        }
+
+        /// <summary>
+        /// Keeps an event's value as text for FetchProgressState_Async and FetchProgressStack_Async.
+        /// Events come on several threads, so both dictionaries are used under one lock.
+        /// </summary>
+        private void recordProgress(string key, object value)
+        {
+            string text = value as string ?? toJson(value);
+            lock (queryableProgressStack)
+            {
+                queryableProgressLastState[key] = text;
+                if (!queryableProgressStack.ContainsKey(key)) queryableProgressStack[key] = new List<string>();
+                queryableProgressStack[key].Add(text);
+            }
         }
 
         private static string QuoteArgument(string value)
@@ -173,15 +198,23 @@ namespace qb_media_composer
 
         public void FetchProgressState_Async(string jsonString, Action<Object> callback)
         {
-            Dictionary<string, string> copy = queryableProgressLastState.ToDictionary(entry => entry.Key, entry => (string)entry.Value.Clone());
-            queryableProgressLastState.Clear();
+            Dictionary<string, string> copy;
+            lock (queryableProgressStack)
+            {
+                copy = queryableProgressLastState.ToDictionary(entry => entry.Key, entry => (string)entry.Value.Clone());
+                queryableProgressLastState.Clear();
+            }
             callback.Invoke(copy);
         }
 
         public void FetchProgressStack_Async(string jsonString, Action<Object> callback)
         {
-            Dictionary<string, List<string>> copy = queryableProgressStack.ToDictionary(entry => entry.Key, entry => entry.Value.Select(item => (string)item.Clone()).ToList());
-            queryableProgressStack.Clear();
+            Dictionary<string, List<string>> copy;
+            lock (queryableProgressStack)
+            {
+                copy = queryableProgressStack.ToDictionary(entry => entry.Key, entry => entry.Value.Select(item => (string)item.Clone()).ToList());
+                queryableProgressStack.Clear();
+            }
             callback.Invoke(copy);
         }
 
