@@ -380,7 +380,7 @@ namespace qb_media_composer {
                                 callback(false, task.Result.error, false);
                                 return;
                             }
-                            if (string.IsNullOrEmpty(task.Result.file) || !task.Result.file.Split(',').All(File.Exists))
+                            if (string.IsNullOrEmpty(task.Result.file) || !task.Result.file.Split(new[] { MULTIPLE_OUTPUTS_SEPERATOR }, StringSplitOptions.None).All(File.Exists))
                             {
                                 callback(false, "Failed to create first segment", false);
                                 return;
@@ -454,7 +454,7 @@ namespace qb_media_composer {
 
                         string parms = FRAGMENT_VIDEO_SNIPPET + " " + GetVideoEncodingSnippet();
 
-                        var task = RunFFMPEG(string.Format("-ss {0} -t {1} -i \"{2}\" {3} ", segmentIndex * (segmentDuration), (segmentIndex+1) * (segmentDuration), sourceFile, parms), destFile);
+                        var task = RunFFMPEG(string.Format("-ss {0} -t {1} -i \"{2}\" {3} ", segmentIndex * (segmentDuration), segmentDuration, sourceFile, parms), destFile);
                         Task.WaitAll(task);
                         if (!string.IsNullOrEmpty(task.Result.error))
                         {

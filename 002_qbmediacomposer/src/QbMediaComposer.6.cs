@@ -387,6 +387,9 @@ namespace qb_media_composer
                         Task.Run(() => extraCallback.Invoke("cancelled"));
                     }
                 };
+                // The process is registered before Start, so that the Exited handler of even a
+                // very short run finds its entry and removes it.
+                m_objRunningProcesses.TryAdd(pid,new StatefullProcess{ process=process,pid=pid,isCancelled = false});
                 process.Start();
                 if (isLowPriority)
                 {
@@ -394,10 +397,6 @@ namespace qb_media_composer
                 }
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                // The process is registered only after Start and after reading begins. A very
-                // short run can exit before TryAdd; its Exited handler then finds no entry, and
-                // the later TryAdd leaves behind an entry that nothing removes.
-                m_objRunningProcesses.TryAdd(pid,new StatefullProcess{ process=process,pid=pid,isCancelled = false});
             }
             catch (Exception e)
             {
@@ -509,6 +508,7 @@ namespace qb_media_composer
                         Task.Run(() => extraCallback.Invoke("cancelled"));
                     }
                 };
+                m_objRunningProcesses.TryAdd(pid, new StatefullProcess { process = process,pid=pid,isCancelled=false });
                 process.Start();
                 if (isLowPriority)
                 {
@@ -516,7 +516,6 @@ namespace qb_media_composer
                 }
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                m_objRunningProcesses.TryAdd(pid, new StatefullProcess { process = process,pid=pid,isCancelled=false });
             }
             catch (Exception e)
             {
