@@ -93,6 +93,9 @@ namespace Tests
         /// <summary>A 3 s 320x240 h264/aac mp4 at 25 fps.</summary>
         public static string Video => Make("video.mp4", "-f lavfi -i testsrc=s=320x240:r=25:d=3 -f lavfi -i sine=f=440:d=3 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest");
 
+        /// <summary>A 1 s fragmented mp4, readable without seeking.</summary>
+        public static string Fragmented => Make("fragmented.mp4", "-f lavfi -i testsrc=s=320x240:r=25:d=1 -f lavfi -i sine=d=1 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest -movflags frag_keyframe+empty_moov+default_base_moof");
+
         public static string Make(string name, string ffmpegArgs)
         {
             string path = Folder + name;

@@ -32,7 +32,7 @@ namespace Tests
 
         internal static string Sfx => Media.Make("sfx.mp3", "-f lavfi -i sine=f=880:d=2");
 
-        static void AssertRendered(Dictionary<string, object> result)
+        internal static void AssertRendered(Dictionary<string, object> result)
         {
             Assert.Null(result["error"]);
             Assert.All(((string)result["file"]).Split(new[] { "|||" }, 0), file => Assert.True(File.Exists(file), "no file " + file));
@@ -211,7 +211,7 @@ namespace Tests
         [Fact]
         public void GetBinaryFile_ReadsAFragmentedFile_AtOnceOrStreamed()
         {
-            string fragmented = Media.Make("fragmented.mp4", "-f lavfi -i testsrc=s=320x240:r=25:d=1 -f lavfi -i sine=d=1 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest -movflags frag_keyframe+empty_moov+default_base_moof");
+            string fragmented = Media.Fragmented;
             byte[] bytes = File.ReadAllBytes(fragmented);
 
             object[] whole = Host.Invoke("GetBinaryFile_Async", new { filePath = fragmented, offset = 0, limit = 100 }).NextArray();
