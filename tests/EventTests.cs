@@ -53,6 +53,27 @@ namespace Tests
         }
 
         [Fact]
+        public void Listeners_GetMessagesFFmpegLogsAndDownloadProgress()
+        {
+            string instance = Host.NewInstance("listened");
+            Calls messages = Host.InvokeMethod("ListenToSendMessage_Async", "{}", instance);
+            Calls logs = Host.InvokeMethod("ListenToFFmpegLog_Async", "{}", instance);
+            Calls downloads = Host.InvokeMethod("ListenToMediaDownloadProgress_Async", "{}", instance);
+            string folder = Media.NewFolder("listened");
+
+            Host.Invoke("GetMetadataOfMediaFile_Async", new { fullFilePath = Media.Video }, instance).Next();
+            using (var server = new Server(Media.Folder))
+            {
+                Host.Invoke("DownloadVideoFileToFolder_Async", new { videoRemotePath = server.Url + "video.mp4", targetFolder = folder, videoFile = "listened", isAddTimestamp = false }, instance).Next();
+            }
+
+            Assert.Contains(messages.Successes, message => message.Contains("-i \\\"" + Media.Video + "\\\" -f ffmetadata -"));
+            Assert.Contains(logs.Successes, log => log.Contains("Output #0, ffmetadata"));
+            Assert.True(downloads.Successes.TryTake(out string progress, 5000), "no download progress");
+            Assert.StartsWith("[\"" + "http://127.0.0.1:", progress);
+        }
+
+        [Fact]
         public void MigrateJsonFilesAndMigrateFolder_CompleteWithTwoProgressListeners()
         {
             string instance = ElectronInstance("migrating");
