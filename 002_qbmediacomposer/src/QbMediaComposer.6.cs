@@ -261,7 +261,6 @@ namespace qb_media_composer
                 // the stderr handlers parse.
                 startInfo.EnvironmentVariables.Add("FFREPORT", "file='" + logFileName.Replace("\\", "/") + "':level=32");
                 process.StartInfo = startInfo;
-                process.EnableRaisingEvents = true;
 
                 // Output and error handlers append to the same result object. If separateOutput is
                 // true, stdout goes only to separateOutput, so data written there stays out of the
@@ -397,6 +396,9 @@ namespace qb_media_composer
                 }
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
+                // Exited is raised only once reading has begun, so that its handler never meets a
+                // process that is still being set up here.
+                process.EnableRaisingEvents = true;
             }
             catch (Exception e)
             {
@@ -437,7 +439,6 @@ namespace qb_media_composer
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.WorkingDirectory = FFMPEG_WORKING_DIR_PATH != null ? FFMPEG_WORKING_DIR_PATH : Path.Combine(APP_PATH, "plugins");
                 process.StartInfo = startInfo;
-                process.EnableRaisingEvents = true;
 
                 process.OutputDataReceived += (s, e) =>
                 {
@@ -516,6 +517,9 @@ namespace qb_media_composer
                 }
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
+                // Exited is raised only once reading has begun, so that its handler never meets a
+                // process that is still being set up here.
+                process.EnableRaisingEvents = true;
             }
             catch (Exception e)
             {
@@ -560,7 +564,6 @@ namespace qb_media_composer
                 startInfo.RedirectStandardInput = true;
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.StartInfo = startInfo;
-                process.EnableRaisingEvents = true;
 
                 process.OutputDataReceived += (s, e) => { result.output += e.Data + "\r\n"; };
 
@@ -581,6 +584,9 @@ namespace qb_media_composer
                 process.Start();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
+                // Exited is raised only once reading has begun, so that its handler never meets a
+                // process that is still being set up here.
+                process.EnableRaisingEvents = true;
             }
             catch (Exception e)
             {
