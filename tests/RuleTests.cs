@@ -23,12 +23,15 @@ namespace Tests
         [Fact]
         public void PrepareToCreateHighlight_RefusesARendererAlreadyRunning()
         {
-            string video = Media.Make("twenty_seconds.mp4", "-f lavfi -i testsrc=s=640x480:r=25:d=20 -c:v libx264 -preset ultrafast -pix_fmt yuv420p");
+            string video = Media.Make("long.mp4", "-f lavfi -i testsrc=s=640x480:r=25:d=40 -c:v libx264 -preset ultrafast -pix_fmt yuv420p");
             string folder = Media.NewFolder("same_renderer");
+            string instance = Host.NewInstance("renderer");
+            Calls messages = Host.InvokeMethod("ListenToSendMessage_Async", "{}", instance);
 
-            Calls first = Host.Invoke("DownscaleMediaFile_Async", new { inputFile = video, targetFolder = folder, targetFile = "first.mp4", resolution = "320x240" });
-            Thread.Sleep(500);
-            var second = Host.Result("DownscaleMediaFile_Async", new { inputFile = video, targetFolder = folder, targetFile = "second.mp4", resolution = "320x240" });
+            Calls first = Host.Invoke("DownscaleMediaFile_Async", new { inputFile = video, targetFolder = folder, targetFile = "first.mp4", resolution = "320x240" }, instance);
+            // The renderer is registered before ffmpeg's command line is sent.
+            while (messages.Successes.TryTake(out string message, 60000) && !message.Contains("ffmpeg.exe -hide_banner")) { }
+            var second = Host.Invoke("DownscaleMediaFile_Async", new { inputFile = video, targetFolder = folder, targetFile = "second.mp4", resolution = "320x240" }, instance).NextObject();
 
             Assert.StartsWith("Same renderer is in progress ", (string)second["error"]);
             Assert.Null(first.NextObject()["error"]);
