@@ -12,6 +12,6 @@ dotnet build example/Example.csproj
 # Mono 6.8 can abort while it shuts down after the run; the results file, written before that, says
 # whether every test passed.
 rm -f plugins/TestResults.xml
-MONO_IOMAP=all mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+MONO_IOMAP=all timeout 1200 mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
   plugins/Tests.dll -noshadow -noappdomain -xml plugins/TestResults.xml || true
 grep -q '<assembly .* failed="0" .* errors="0">' plugins/TestResults.xml

@@ -231,6 +231,7 @@ namespace qb_media_composer
         {
             TaskCompletionSource<FFMpegResult> tcs = new TaskCompletionSource<FFMpegResult>();
             Process process = new Process();
+            System.Threading.ManualResetEventSlim readingBegun = new System.Threading.ManualResetEventSlim();
             FFMpegResult result = new FFMpegResult { output = string.Empty, error = null };
             Dictionary<string, int> dicLogLineIssueCounter = new Dictionary<string, int>();
             try
@@ -261,6 +262,7 @@ namespace qb_media_composer
                 // the stderr handlers parse.
                 startInfo.EnvironmentVariables.Add("FFREPORT", "file='" + logFileName.Replace("\\", "/") + "':level=32");
                 process.StartInfo = startInfo;
+                process.EnableRaisingEvents = true;
 
                 // Output and error handlers append to the same result object. If separateOutput is
                 // true, stdout goes only to separateOutput, so data written there stays out of the
@@ -305,8 +307,9 @@ namespace qb_media_composer
 
                 process.Exited += (sender, args) =>
                 {
-                    // Exited can be raised before the redirected output has all been read; the
-                    // parameterless WaitForExit waits for the end of that output.
+                    // Exited can be raised before the output is being read, and before all of it
+                    // has been read: this waits for reading to begin, then for the end of the output.
+                    readingBegun.Wait();
                     process.WaitForExit();
                     try
                     {
@@ -396,9 +399,7 @@ namespace qb_media_composer
                 }
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                // Exited is raised only once reading has begun, so that its handler never meets a
-                // process that is still being set up here.
-                process.EnableRaisingEvents = true;
+                readingBegun.Set();
             }
             catch (Exception e)
             {
@@ -425,6 +426,7 @@ namespace qb_media_composer
         {
             TaskCompletionSource<FFMpegResult> tcs = new TaskCompletionSource<FFMpegResult>();
             Process process = new Process();
+            System.Threading.ManualResetEventSlim readingBegun = new System.Threading.ManualResetEventSlim();
             FFMpegResult result = new FFMpegResult { output = string.Empty, error = null };
             try
             {
@@ -439,6 +441,7 @@ namespace qb_media_composer
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.WorkingDirectory = FFMPEG_WORKING_DIR_PATH != null ? FFMPEG_WORKING_DIR_PATH : Path.Combine(APP_PATH, "plugins");
                 process.StartInfo = startInfo;
+                process.EnableRaisingEvents = true;
 
                 process.OutputDataReceived += (s, e) =>
                 {
@@ -460,6 +463,7 @@ namespace qb_media_composer
                 // still land before the result is read.
                 process.Exited += async (sender, args) =>
                 {
+                    readingBegun.Wait();
                     process.WaitForExit();
                     try
                     {
@@ -517,9 +521,7 @@ namespace qb_media_composer
                 }
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                // Exited is raised only once reading has begun, so that its handler never meets a
-                // process that is still being set up here.
-                process.EnableRaisingEvents = true;
+                readingBegun.Set();
             }
             catch (Exception e)
             {
@@ -545,6 +547,7 @@ namespace qb_media_composer
         {
             TaskCompletionSource<MP4InfoResult> tcs = new TaskCompletionSource<MP4InfoResult>();
             Process process = new Process();
+            System.Threading.ManualResetEventSlim readingBegun = new System.Threading.ManualResetEventSlim();
             MP4InfoResult result = new MP4InfoResult { output = string.Empty, errorOutput = string.Empty };
             try
             {
@@ -564,6 +567,7 @@ namespace qb_media_composer
                 startInfo.RedirectStandardInput = true;
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.StartInfo = startInfo;
+                process.EnableRaisingEvents = true;
 
                 process.OutputDataReceived += (s, e) => { result.output += e.Data + "\r\n"; };
 
@@ -571,6 +575,7 @@ namespace qb_media_composer
 
                 process.Exited += (sender, args) =>
                 {
+                    readingBegun.Wait();
                     process.WaitForExit();
                     Console.WriteLine(@"Process exited");
                     if (!string.IsNullOrEmpty(result.output)) SendFFmpegLog(result.output);
@@ -584,9 +589,7 @@ namespace qb_media_composer
                 process.Start();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                // Exited is raised only once reading has begun, so that its handler never meets a
-                // process that is still being set up here.
-                process.EnableRaisingEvents = true;
+                readingBegun.Set();
             }
             catch (Exception e)
             {
