@@ -68,7 +68,7 @@ namespace Tests
             Assert.Equal(File.ReadAllBytes(Media.Video), File.ReadAllBytes(folder + "copy.mp4"));
 
             Assert.Equal(new object[] { folder + "converted.mp4", "", "false" }, Copy(clip, "converted.mp4", 100000000));
-            Assert.Contains("\"fragments\": true", Media.Run(Host.Plugins + "/mp4info.exe", "--fast --format json \"" + folder + "converted.mp4\""));
+            Assert.True(Media.IsFragmented(folder + "converted.mp4"));
 
             Assert.Equal(new object[] { folder + "segmented/part_000.mp4|||" + folder + "segmented/part_001.mp4", "", "true" }, Copy(scenes, "segmented.mp4", 1000));
             Assert.False(File.Exists(folder + "segmented.mp4"));
@@ -95,7 +95,7 @@ namespace Tests
             MediaJobTests.AssertRendered(Host.Result("FragmentAudio_Async", new { fullPath = MediaJobTests.Sfx, fullfullTargetPath = folder + "audio.mp4" }));
 
             foreach (string file in new[] { "video.mp4", "audio.mp4" })
-                Assert.Contains("\"fragments\": true", Media.Run(Host.Plugins + "/mp4info.exe", "--fast --format json \"" + folder + file + "\""));
+                Assert.True(Media.IsFragmented(folder + file));
         }
 
         [Fact]

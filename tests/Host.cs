@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -52,6 +53,13 @@ namespace Tests
                 (s1, s2, s3, s4, s5, s6) => calls.Callbacks.Add(Json.Serialize(new[] { s1, s2, s3, s4, s5, s6 })),
                 (s1, s2, s3, s4, s5, s6) => calls.Successes.Add(Json.Serialize(new[] { s1, s2, s3, s4, s5, s6 })));
             return calls;
+        }
+
+        /// <summary>The defaults, with the properties of fields set over them.</summary>
+        public static Dictionary<string, object> With(Dictionary<string, object> defaults, object fields)
+        {
+            foreach (PropertyInfo property in fields?.GetType().GetProperties() ?? new PropertyInfo[0]) defaults[property.Name] = property.GetValue(fields);
+            return defaults;
         }
 
         /// <summary>The late callback of Invoke, parsed as JSON.</summary>
@@ -133,6 +141,12 @@ namespace Tests
         public static int[] Alpha(string picture, params (int x, int y)[] points)
         {
             return points.Select(p => (int)RunBytes("ffmpeg", "-v error -i \"" + picture + "\" -vf alphaextract,crop=1:1:" + p.x + ":" + p.y + " -f rawvideo -")[0]).ToArray();
+        }
+
+        /// <summary>Whether mp4info finds the file fragmented.</summary>
+        public static bool IsFragmented(string path)
+        {
+            return Run(Host.Plugins + "/mp4info.exe", "--fast --format json \"" + path + "\"").Contains("\"fragments\": true");
         }
 
         /// <summary>A new empty folder for one test's output, ending with a slash.</summary>

@@ -21,9 +21,7 @@ namespace Tests
         /// <summary>A filter's JSON: the defaults below, with the given properties set over them.</summary>
         internal static string Filter(string filterType, object fields = null)
         {
-            var filter = new Dictionary<string, object> { ["filterType"] = filterType, ["start"] = 0, ["end"] = 1000, ["x"] = 0, ["y"] = 0, ["scale"] = new { x = 1, y = 1 }, ["opacity"] = 1, ["audioVolume"] = 0 };
-            foreach (var property in fields?.GetType().GetProperties() ?? new System.Reflection.PropertyInfo[0]) filter[property.Name] = property.GetValue(fields);
-            return Host.Json.Serialize(filter);
+            return Host.Json.Serialize(Host.With(new Dictionary<string, object> { ["filterType"] = filterType, ["start"] = 0, ["end"] = 1000, ["x"] = 0, ["y"] = 0, ["scale"] = new { x = 1, y = 1 }, ["opacity"] = 1, ["audioVolume"] = 0 }, fields));
         }
 
         internal static string Watermark => Filter("watermark", new { end = 3000, x = 20, y = 20, scale = new { x = 200, y = 60 }, text = "\nWATERMARK", path = Font, extraOption1 = "ffffff", extraOption2 = "2", extraOption3 = "000000", extraOption4 = "000000", extraOption5 = "2", extraOption6 = "40" });
@@ -205,7 +203,7 @@ namespace Tests
 
                 Assert.Equal(folder + "clip_f.mp4", result);
             }
-            Assert.Contains("\"fragments\": true", Media.Run(Host.Plugins + "/mp4info.exe", "--fast --format json \"" + folder + "clip_f.mp4\""));
+            Assert.True(Media.IsFragmented(folder + "clip_f.mp4"));
         }
 
         [Fact]

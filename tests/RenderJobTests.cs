@@ -12,9 +12,7 @@ namespace Tests
     {
         static object Highlight(string folder, object fields)
         {
-            var args = new Dictionary<string, object> { ["inputJsons"] = new[] { MediaJobTests.Clip(Media.Video, "video", 3000) }, ["filterJsons"] = new string[0], ["resolution"] = "320x240", ["canvasResolution"] = "320x240", ["targetFolder"] = folder };
-            foreach (var property in fields.GetType().GetProperties()) args[property.Name] = property.GetValue(fields);
-            return args;
+            return Host.With(new Dictionary<string, object> { ["inputJsons"] = new[] { MediaJobTests.Clip(Media.Video, "video", 3000) }, ["filterJsons"] = new string[0], ["resolution"] = "320x240", ["canvasResolution"] = "320x240", ["targetFolder"] = folder }, fields);
         }
 
         static int AnimatedWebpFrames(string file)
@@ -90,7 +88,7 @@ namespace Tests
             Assert.True(done.TryTake(out object result, 60000));
             Assert.Null(((qb_media_composer.QbMediaComposer.FFMpegResult)result).error);
             Assert.Equal(new[] { "unstable.mp4" }, Directory.GetFiles(folder).Select(Path.GetFileName));
-            Assert.Contains("\"fragments\": true", Media.Run(Host.Plugins + "/mp4info.exe", "--fast --format json \"" + folder + "unstable.mp4\""));
+            Assert.True(Media.IsFragmented(folder + "unstable.mp4"));
         }
 
         [Fact]
