@@ -72,6 +72,22 @@ namespace Tests
         }
 
         [Fact]
+        public void CreateRichHighlight_WithAGraphTooLongForTheCommandLine()
+        {
+            string folder = Media.NewFolder("rich_long");
+            var filters = Enumerable.Range(0, 14).SelectMany(i => new[]
+            {
+                Filter("text", new { start = i * 100, end = i * 100 + 1500, text = "Text " + i, path = Font, extraOption1 = "ffffff", extraOption2 = "ff0000", extraOption4 = "300", extraOption5 = "100", extraOption6 = "30" }),
+                Filter("sticker", new { start = i * 100, end = i * 100 + 1000, x = i * 20, scale = new { x = 60, y = 60 }, path = Image }),
+            });
+            var result = Host.Result("CreateRichHighlight_Async", new { inputJsons = new[] { Clip(Media.Video, "video", 3000), Clip(Image, "image", 1000) }, filterJsons = filters, resolution = "320x240", canvasResolution = "320x240", targetFolder = folder, targetFileName = "long", bitrateFactor = 2 });
+
+            AssertRendered(result);
+            Assert.Contains("-filter_complex_script", (string)result["command"]);
+            Assert.InRange(double.Parse(Media.Probe(folder + "long.mp4", "format=duration")), 3.9, 4.1);
+        }
+
+        [Fact]
         public void GenerateWatermark_DrawsThePicture()
         {
             string folder = Media.NewFolder("watermark");
