@@ -103,7 +103,7 @@ namespace Tests
             string folder = Media.NewFolder("outro");
             string input = Media.Make("hd.mp4", "-f lavfi -i testsrc=s=1920x1080:r=30:d=1 -f lavfi -i sine=d=1:r=48000 -ac 2 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest");
 
-            var result = Host.Result("ConcatVideoOutro_Async", new { inputFile = input, outro = 1, targetFolder = folder, targetFile = "outro.mp4" });
+            var result = Host.Result("ConcatVideoOutro_Async", new { inputFile = input, outro = 1, targetFolder = folder.TrimEnd('/'), targetFile = "outro.mp4" });
 
             AssertRendered(result);
             Assert.InRange(double.Parse(Media.Probe(folder + "outro.mp4", "format=duration")), 1.9, 2.1);
@@ -162,6 +162,9 @@ namespace Tests
             AssertRendered(result);
             Assert.Equal(new[] { "keyed.gif", "keyed.mp4", "keyed.webm" }, ((string)result["file"]).Split(new[] { "|||" }, 0).Select(Path.GetFileName).OrderBy(f => f));
             Assert.Equal("vp9", Media.Probe(folder + "keyed.webm", "stream=codec_name -select_streams v"));
+
+            AssertRendered(Host.Result("GenerateTransparentWebmFromGreenScreenVideo_Async", new { mediaFullPath = Media.Video, fullTargetPath = folder + "silent.webm", color = "06ff07", fromInMS = 0, toInMS = 1000, withAudio = false, withSecondaryOutputs = false }));
+            Assert.Equal("video", Media.Probe(folder + "silent.webm", "stream=codec_type"));
         }
 
         [Fact]
@@ -235,6 +238,12 @@ namespace Tests
             Assert.Equal(bytes.Length, whole[3]);
             Assert.Equal(new object[] { false, "File isn't fragmented", false, File.ReadAllBytes(Media.Video).Length }, Host.Invoke("GetBinaryFile_Async", new { filePath = Media.Video, offset = 0, limit = 100 }).NextArray());
 
+            // A read from an offset, longer than the default JSON length.
+            string bigFile = Media.Make("big_fragmented.mp4", "-f lavfi -i testsrc2=s=1280x720:r=25:d=1 -c:v libx264 -qp 0 -pix_fmt yuv420p -movflags frag_keyframe+empty_moov+default_base_moof");
+            byte[] big = File.ReadAllBytes(bigFile);
+            Assert.InRange(big.Length, 1 << 20, int.MaxValue);
+            Assert.Equal(new object[] { true, string.Join(",", big.Skip(1000)), "", big.Length }, Host.Invoke("GetBinaryFile_Async", new { filePath = bigFile, offset = 1000, limit = 100 }).NextArray());
+
             Calls buffers = Host.InvokeMethod("ListenToFileBuffer_Async", "{}");
             object[] start = Host.Invoke("GetBinaryFile2_Async", new { filePath = fragmented, bufferSize = 1000 }).NextArray();
             Assert.Equal(new object[] { true, whole[2], bytes.Length }, start);
@@ -256,7 +265,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SyncVideoFilesByAudioHistogram_FindsTheOffset_AndItsTestVariantTheCommand()
+        public void SyncVideoFilesByAudioHistogram_FindsTheOffset_AndItsTestVariantTheCommand_OrFails()
         {
             // 48 AAC frames of 1024 samples at 48 kHz: the first video's second track is that far ahead.
             string ahead = SyncVideo("sync_ahead.mp4", 1.024), behind = SyncVideo("sync_behind.mp4", 0);
@@ -270,6 +279,13 @@ namespace Tests
             object[] test = Host.Invoke("TestSyncVideoFilesByAudioHistogram_Async", new { input1 = ahead, input2 = behind }).NextArray();
             Assert.Equal(behind, test[0]);
             Assert.Matches("^-i \"" + ahead + "\" -ss 1\\.0[0-9]* -i \"" + behind + "\" -map 1:v -map 0:a:2 ", (string)test[2]);
+
+            // The answer holds the exception itself, which the bridge cannot write as JSON.
+            var failed = new System.Collections.Concurrent.BlockingCollection<object[]>();
+            new qb_media_composer.QbMediaComposer().SyncVideoFilesByAudioHistogram(Media.Folder + "missing.mp4", behind, (s1, s2, s3) => failed.Add(new[] { s1, s2, s3 }));
+            Assert.True(failed.TryTake(out object[] missing, 60000), "no answer");
+            Assert.Equal(new object[] { false, "Failed" }, new[] { missing[0], missing[2] });
+            Assert.Contains("Expected result file is missing or empty", missing[1].ToString());
         }
 
         [Fact]

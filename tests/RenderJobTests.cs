@@ -65,7 +65,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TrimMediaFile_CutsAVideo_AndConvertsAnAudioFile()
+        public void TrimMediaFile_CutsAVideo_AndConvertsAnAudioFile_ButNotAMissingOne()
         {
             string folder = Media.NewFolder("trim");
             MediaJobTests.AssertRendered(Host.Result("TrimMediaFile_Async", new { inputFile = Media.Video, targetFolder = folder, targetFile = "cut.mp4", trimStart = 1000, trimEnd = 2500 }));
@@ -74,6 +74,8 @@ namespace Tests
             MediaJobTests.AssertRendered(Host.Result("TrimMediaFile_Async", new { inputFile = MediaJobTests.Sfx, targetFolder = folder, targetFile = "converted.ogg", trimStart = 0, trimEnd = 1000 }));
             Assert.Equal("vorbis", Media.Probe(folder + "converted.ogg", "stream=codec_name"));
             Assert.InRange(double.Parse(Media.Probe(folder + "converted.ogg", "format=duration")), 0.95, 1.05);
+
+            Assert.Equal("Could not create video file", Host.Result("TrimMediaFile_Async", new { inputFile = folder + "missing.mp4", targetFolder = folder, targetFile = "none.mp4", trimStart = 0, trimEnd = 1000 })["error"]);
         }
 
         [Fact]
@@ -133,13 +135,16 @@ namespace Tests
         }
 
         [Fact]
-        public void AppendBlobToVideo_WritesTheBlobAsAVideo()
+        public void AppendBlobToVideo_WritesTheBlobAsAVideo_ThenAppendsTheNext()
         {
-            string folder = Media.NewFolder("blob");
+            string folder = Media.NewFolder("blob") + "new/";
             string blob = "data:video/mp4;base64," + Convert.ToBase64String(File.ReadAllBytes(Media.Fragmented));
 
             Assert.Equal(folder + "blob.mp4", Host.Invoke("AppendBlobToVideo_Async", new { blob, targetFolder = folder, targetFile = "blob.mp4" }).Next());
             Assert.InRange(double.Parse(Media.Probe(folder + "blob.mp4", "format=duration")), 0.9, 1.2);
+            Assert.Equal(folder + "blob.mp4", Host.Invoke("AppendBlobToVideo_Async", new { blob, targetFolder = folder, targetFile = "blob.mp4" }).Next());
+            Assert.InRange(double.Parse(Media.Probe(folder + "blob.mp4", "format=duration")), 2.0, 2.4);
+            Assert.Equal(new[] { "blob.mp4" }, Directory.GetFiles(folder).Select(Path.GetFileName));
         }
 
         [Fact]

@@ -115,7 +115,7 @@ namespace DllBridge {
             if (obj is string) {
                 return obj.ToString();
             }
-            var json = new JavaScriptSerializer();
+            var json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                 var str = json.Serialize(obj);
             return str;
             } catch (Exception ex)

@@ -18,18 +18,20 @@ namespace qb_media_composer
         public void AppendBlobToVideo(string blob, string targetFolder, string targetFile, Action<object> callback)
         {
             var listPath = $"{targetFolder}temp_{(DateTime.Now - DateTime.MinValue).TotalSeconds}.txt";
-            var fullFileName = "\"" + targetFolder + targetFile + "\"";
+            var filePath = targetFolder + targetFile;
+            var fullFileName = "\"" + filePath + "\"";
             var vse = GetVideoEncodingSnippet();
             var ase = GetAudioEncodingSnippet();
             var listContent = "file '" + blob + "'";
             var command = " -f concat -safe 0 -protocol_whitelist file,data -i \"" + listPath +
                           "\" -movflags frag_keyframe+empty_moov+default_base_moof " + ase + " " + vse;
-            if (File.Exists(fullFileName))
+            if (File.Exists(filePath))
             {
-                var temp = fullFileName.Replace(".mp4", ".copy.mp4");
+                var temp = filePath.Replace(".mp4", ".copy.mp4");
                 Task.Run(() =>
                 {
-                    File.Copy(fullFileName, temp, true);
+                    File.Copy(filePath, temp, true);
+                    WriteTextToFile(listPath, "file '" + temp + "'\n" + listContent);
                     try
                     {
                         RunFFMPEG(command, fullFileName).ContinueWith(task =>
@@ -51,8 +53,8 @@ namespace qb_media_composer
             {
                 Task.Run(() =>
                 {
-                    WriteTextToFile(listPath, listContent);
                     CreateOrValidateFolder(targetFolder);
+                    WriteTextToFile(listPath, listContent);
                     try
                     {
                         RunFFMPEG(command, fullFileName).ContinueWith(task =>
@@ -197,6 +199,8 @@ namespace qb_media_composer
 
                     if (withAudio)
                         argsString += @" -c:a libopus -b:a 64k";
+                    else
+                        argsString += " -an";
                     argsString += " -f webm";
 
                     var secondaryArgsString = "";
@@ -630,7 +634,7 @@ namespace qb_media_composer
                     try
                     {
                         if (folder.Equals(string.Empty))
-                            folder = TEMP_FOLDER;
+                            folder = TempFolder;
                         else
                             CreateOrValidateFolder(folder);
 

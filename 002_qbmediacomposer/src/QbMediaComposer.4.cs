@@ -743,8 +743,8 @@ namespace qb_media_composer {
                         using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             
-                            // Reject request if file is not fragmented.
-                            if (string.IsNullOrEmpty(mimeType))
+                            // Reject the first request if file is not fragmented.
+                            if (offset == 0 && string.IsNullOrEmpty(mimeType))
                             {
                                 callback(false,"File isn't fragmented", false, fs.Length);
                                 return;

@@ -340,7 +340,8 @@ namespace qb_media_composer
                             lines.Select(ReadToObject<FrameMetadataLine>).ToList();
                         tcs.SetResult(jsonLines);
                     }, false, null, true, false);
-            });
+            }).ContinueWith(run => tcs.TrySetException(run.Exception.InnerExceptions),
+                TaskContinuationOptions.OnlyOnFaulted);
             return tcs.Task;
         }
 
@@ -605,11 +606,11 @@ namespace qb_media_composer
             try
             {
                 // result.file may list several outputs joined by MULTIPLE_OUTPUTS_SEPERATOR, and
-                // every one of them must exist for the render to count as successful. An empty
-                // list passes, because All is true on no items.
-                if (result.file.Split(new[] {MULTIPLE_OUTPUTS_SEPERATOR},
-                        StringSplitOptions.RemoveEmptyEntries)
-                    .All(File.Exists))
+                // there must be at least one, every one of them existing, for the render to count
+                // as successful.
+                string[] outputs = result.file.Split(new[] {MULTIPLE_OUTPUTS_SEPERATOR},
+                        StringSplitOptions.RemoveEmptyEntries);
+                if (outputs.Length > 0 && outputs.All(File.Exists))
                 {
                     callback(result);
                     return true;

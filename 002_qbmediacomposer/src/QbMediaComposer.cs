@@ -566,9 +566,9 @@ namespace qb_media_composer
                 string extension = Path.GetExtension(targetFile);
                 string name = Path.GetFileNameWithoutExtension(targetFile);
                 FFMpegResult result = new FFMpegResult();
-                string outputArg = targetFolder + name + extension;
 
                 if (!PrepareToCreateHighlight(result, ref targetFolder, ref name, extension, callback, "ConcatVideoOutro")) return;
+                string outputArg = targetFolder + name + extension;
                 bool isRendererRegistered = false; // <-- This is so we'll be able to unset the registered renderer if there's an exception
 
                 try
