@@ -35,7 +35,7 @@ namespace Tests
                 DllBridge.DllBridge.CreateInstance("System.Xml", "System.Xml.XmlDocument", "refused");
                 Calls calls = Host.Invoke("GetEncoder_Async", "{}", "refused");
                 Assert.Null(calls.Return);
-                Assert.Empty(calls.Callbacks);
+                Assert.Contains("KeyNotFoundException", calls.Next());
             }
             finally
             {

@@ -67,7 +67,7 @@ namespace Tests
         {
             Assert.Contains("[vid] trim=start=0.5:end=1.5, setpts=PTS-STARTPTS  [vid]; [aud] atrim=start=0.5:end=1.5, asetpts=PTS-STARTPTS  [aud]", Command(new[] { Clip() }, trimStart: 500, trimEnd: 1500));
 
-            string silent = Command(new[] { Clip() }, trimEnd: 1500, noAudio: true);
+            string silent = Command(new[] { Clip() }, new[] { MediaJobTests.Filter("mute", new { start = 500, end = 1000, duration = 500 }) }, trimEnd: 1500, noAudio: true);
             Assert.Contains("[vid] trim=end=1.5, setpts=PTS-STARTPTS  [vid]", silent);
             Assert.DoesNotContain("[aud]", silent);
         }
@@ -107,6 +107,8 @@ namespace Tests
             yield return Case("[2:a] volume=0.5 [sfx_2]", MediaJobTests.Watermark, Filter("sfx", new { path = "/media/sfx.mp3", audioVolume = 0.5 }));
             yield return Case("text='Hello'  [textbox]; [vid][textbox] overlay=x='80-(w/2)':y='60-(h/2)':enable='gtelt(t, 0, 1)' [vid]", Filter("text", new { x = 160, y = 120, text = "Hello", path = MediaJobTests.Font, extraOption1 = "ffffff", extraOption4 = "300", extraOption5 = "100", extraOption6 = "30" }));
             yield return Case("-framerate 30 -loop 1 -t 1 -i \"/media/sticker.png\"", Filter("sticker", new { path = "/media/sticker.png", scale = new { x = 100, y = 100 } }));
+            object Repeating(int start, int duration) => new { start, end = 2000, duration, vectors = new[] { new { startingValue = 0, finalValue = 100, start = 0, end = duration } } };
+            yield return Case("overlay=x='st(0, mod(t,1)); st(1, mod(t-0.5,0.5)); gtelt(t, 0, 2)*(gtelt(ld(0), 0, 1)*(50*(ld(0))))+ gtelt(t, 0.5, 2)*(gtelt(ld(1), 0, 0.5)*(50*(ld(1)/0.5)))-(w/2)'", Filter("sticker", new { path = "/media/sticker.png", scale = new { x = 100, y = 100 }, xAnimations = new[] { Repeating(0, 1000), Repeating(500, 500) } }));
             yield return Case("-ignore_loop 0 -t 1 -i \"/media/sticker.gif\"", Filter("gif-sticker", new { path = "/media/sticker.gif", scale = new { x = 100, y = 100 } }));
             yield return Case("[vid][blend_1] blend=c0_mode=addition", Filter("blended-video", new { path = Video, scale = new { x = 320, y = 240 } }));
             yield return Case("[vid][black] overlay=enable='gtelt(t, 0, 1)' [vid]", Filter("noVideo"));
@@ -139,7 +141,8 @@ namespace Tests
 
             Assert.Contains("[0:v] split=2 [freeze][post_freeze]; [post_freeze] trim=start=0.5, setpts=PTS-STARTPTS  [post_freeze]; [post_freeze] loop=size=1:loop=13 [post_freeze]; [freeze] trim=start=0:end=0.5, setpts=PTS-STARTPTS  [freeze]; [freeze][post_freeze] concat=2:1:0 [vid_0]", command);
             Assert.Contains("[0:a] atimesplit=time=0.5 [pre_freeze][post_freeze];  aevalsrc=0|0:d=0.5 [slience]; [pre_freeze][slience][post_freeze] concat=3:0:1, asetpts=PTS-STARTPTS  [aud_0]", command);
-            Assert.Contains("[vid_0] setpts=(PTS-STARTPTS)/2 [vid_0]; [aud_0] atempo=2, asetpts=PTS-STARTPTS  [aud_0]", command);
+            Assert.Contains("[vid_0] split=2 [speed][post_speed]; [post_speed] trim=start=1, setpts=PTS-STARTPTS  [post_speed]; [speed] trim=start=0:end=1, setpts=PTS-STARTPTS, setpts=(PTS-STARTPTS)/2  [speed]; [speed][post_speed] concat=2:1:0 [vid_0]", command);
+            Assert.Contains("[aspeed] atrim=start=0:end=1, asetpts=PTS-STARTPTS, atempo=2, asetpts=PTS-STARTPTS  [aspeed]; [aspeed][post_aspeed] concat=2:0:1 [aud_0]", command);
         }
     }
 }

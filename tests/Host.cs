@@ -109,7 +109,7 @@ namespace Tests
             string path = Folder + name;
             if (!File.Exists(path))
             {
-                Directory.CreateDirectory(Folder);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 var process = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + ffmpegArgs + " \"" + path + "\"") { UseShellExecute = false });
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);

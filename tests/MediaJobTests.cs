@@ -250,6 +250,8 @@ namespace Tests
             Assert.True(buffers.Successes.TryTake(out string first, 10000));
             Assert.Equal(new object[] { fragmented, "0", "1000", string.Join(",", bytes.Take(1000)), "null", "null" }, (object[])Host.Json.DeserializeObject(first));
 
+            Assert.Equal(new object[] { false, "File isn't fragmented", false }, Host.Invoke("GetBinaryFile2_Async", new { filePath = Media.Video, bufferSize = 1000 }).NextArray());
+
             Host.Invoke("StopGetBinaryFile_Async", new { filePath = fragmented }).Next();
             Thread.Sleep(200);
             while (buffers.Successes.TryTake(out _)) { }
@@ -286,6 +288,12 @@ namespace Tests
             Assert.True(failed.TryTake(out object[] missing, 60000), "no answer");
             Assert.Equal(new object[] { false, "Failed" }, new[] { missing[0], missing[2] });
             Assert.Contains("Expected result file is missing or empty", missing[1].ToString());
+
+            // A second track of one frame gives no step between frames.
+            string brief = Media.Make("sync_brief.mp4", "-f lavfi -i testsrc=s=160x120:r=25:d=1 -f lavfi -i sine=d=1:r=48000 -f lavfi -i sine=d=0.01:r=48000 -map 0:v -map 1:a -map 2:a -c:v libx264 -pix_fmt yuv420p -c:a aac");
+            new qb_media_composer.QbMediaComposer().SyncVideoFilesByAudioHistogram(brief, behind, (s1, s2, s3) => failed.Add(new[] { s1, s2, s3 }));
+            Assert.True(failed.TryTake(out object[] oneFrame, 60000), "no answer");
+            Assert.Equal(new object[] { false, "Failed" }, new[] { oneFrame[0], oneFrame[2] });
         }
 
         [Fact]

@@ -79,7 +79,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ProcessUnstableMedia_MakesTheFileSeekableInPlace()
+        public void ProcessUnstableMedia_MakesTheFileSeekableInPlace_OrKeepsADamagedFile()
         {
             string folder = Media.NewFolder("unstable");
             File.Copy(Media.Video, folder + "unstable.mp4");
@@ -91,6 +91,16 @@ namespace Tests
             Assert.Null(((qb_media_composer.QbMediaComposer.FFMpegResult)result).error);
             Assert.Equal(new[] { "unstable.mp4" }, Directory.GetFiles(folder).Select(Path.GetFileName));
             Assert.True(Media.IsFragmented(folder + "unstable.mp4"));
+
+            // A damaged file stops ffmpeg part way, and the original stays.
+            byte[] damaged = File.ReadAllBytes(Media.Video);
+            var random = new Random(1);
+            for (int i = damaged.Length * 15 / 100; i < damaged.Length * 90 / 100; i++) damaged[i] = (byte)random.Next(256);
+            File.WriteAllBytes(folder + "damaged.mp4", damaged);
+            new qb_media_composer.QbMediaComposer().ProcessUnstableMedia(folder + "damaged.mp4", done.Add);
+            Assert.True(done.TryTake(out result, 60000));
+            Assert.NotNull(((qb_media_composer.QbMediaComposer.FFMpegResult)result).error);
+            Assert.Equal(damaged, File.ReadAllBytes(folder + "damaged.mp4"));
         }
 
         [Fact]
@@ -132,6 +142,11 @@ namespace Tests
             MediaJobTests.AssertRendered(pastTheEnd);
             Assert.Equal(File.ReadAllBytes((string)wrapped["file"]), File.ReadAllBytes((string)looped["file"]));
             Assert.Contains("-sseof -1", (string)pastTheEnd["command"]);
+
+            string sameName = Media.Make("other/video.mp4", "-f lavfi -i testsrc=s=160x120:r=25:d=3 -c:v libx264 -pix_fmt yuv420p");
+            var other = Host.Result("GenerateFreezeFrame_Async", new { videoFullPath = sameName, timingInMS = 1000, isLooped = false });
+            MediaJobTests.AssertRendered(other);
+            Assert.Equal("160,120", Media.Probe((string)other["file"], "stream=width,height"));
         }
 
         [Fact]

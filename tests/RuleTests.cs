@@ -101,9 +101,9 @@ namespace Tests
 
             string folder = Media.NewFolder("fallback");
             var composition = new RichMediaComposition(composer, new[] { MediaJobTests.Clip(Media.Video, "video", 1000) }, new string[0], "320x240", "320x240", null, 2f);
-            QbMediaComposer.FFMpegResult Fallback(string error)
+            QbMediaComposer.FFMpegResult Fallback(string error, int? trimStart = null, string extraOutputsCommand = "")
             {
-                object[] args = { Task.FromResult(new QbMediaComposer.FFMpegResult { error = error }), composition, "Fallback", Guid.NewGuid(), false, "\"" + folder + error + ".mp4\"", 0f, "", false };
+                object[] args = { Task.FromResult(new QbMediaComposer.FFMpegResult { error = error }), composition, "Fallback", Guid.NewGuid(), false, "\"" + folder + error + ".mp4\"", 0f, "", false, trimStart, null, extraOutputsCommand };
                 return (QbMediaComposer.FFMpegResult)Private.Call(composer, "HandleEndoderFallback", args);
             }
 
@@ -116,6 +116,14 @@ namespace Tests
             composer.SetEncoder("nvidia");
             Assert.True(Fallback("hardware-encoder-temp-failure").hadEncoderChange);
             Assert.Equal("nvidia", composer.GetEncoder());
+
+            // The re-run keeps the trim and the secondary outputs.
+            var extraOutputs = new List<RichMediaComposition.ExtraOutput>();
+            string outputs = (string)Private.Call(typeof(QbMediaComposer), "HandleExtraOutputs", folder, new[] { "png" }, "trimmed", extraOutputs);
+            composition = new RichMediaComposition(composer, new[] { MediaJobTests.Clip(Media.Video, "video", 1000) }, new string[0], "320x240", "320x240", null, 2f, -1, false, false, extraOutputs);
+            var trimmed = Fallback("hardware-encoder-failure", 500, outputs);
+            Assert.Equal(folder + "hardware-encoder-failure.mp4|||" + folder + "trimmed.png", trimmed.file);
+            Assert.InRange(double.Parse(Media.Probe(folder + "hardware-encoder-failure.mp4", "format=duration")), 0.45, 0.55);
 
             var other = Fallback("log-eval-error:invalid-png:1");
             Assert.False(other.hadEncoderChange);

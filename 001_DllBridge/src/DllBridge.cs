@@ -28,6 +28,7 @@ namespace DllBridge {
             } catch (Exception ex)
             {
             System.Console.WriteLine(TAG + " Error: LoadDllAssemblies " + ex.ToString());
+            callback(toJson(ex));
             }
     }
 
@@ -61,6 +62,7 @@ namespace DllBridge {
         } catch (Exception ex)
             {
             System.Console.WriteLine(TAG + " Error: Invoke " + ex.ToString());
+            callback(toJson(ex));
             }
         }
 
@@ -80,6 +82,7 @@ namespace DllBridge {
             } catch (Exception ex)
             {
                 System.Console.WriteLine(TAG + " Error: Invoke " + ex.ToString());
+                callback(toJson(ex));
             }
         }
 
@@ -98,8 +101,8 @@ namespace DllBridge {
             } catch (Exception ex)
             {
                 System.Console.WriteLine(TAG + " Error: InvokeMethod " + ex.ToString());
-                // Only InvokeMethod reports failures to the host; the other entry points just log
-                // to the console, so their callbacks are never called on error.
+                // CreateInstance, which has no callback, is the one entry point that only logs its
+                // failures to the console.
                 cbError(toJson(ex), null, null, null, null, null);
             }
         }

@@ -280,8 +280,8 @@ namespace qb_media_composer
         /// <summary>
         /// Measures the RMS level per frame for both inputs and searches for the trim offset that
         /// best lines up the two level curves. The callback gets (success, result1, result2), or
-        /// (anchor path, score, test command) when isTestOnly is set. If measuring fails, it gets
-        /// (false, exception, "Failed").
+        /// (anchor path, score, test command) when isTestOnly is set. If measuring or comparing
+        /// fails, it gets (false, exception, "Failed").
         /// </summary>
         private void HandleSyncVideoFilesByAudioHistogram(string input1, string input2, Action<object, object, object> callback, bool isTestOnly)
         {
@@ -300,8 +300,8 @@ namespace qb_media_composer
                         Task<List<FrameMetadataLine>> furtherAddTask = GetRMS_LevelPerFrameOfVideo(input2);
                         Task.WaitAll(furtherAddTask);
 
-                        // The continuation is not awaited. Exceptions thrown inside it never reach
-                        // the catch below, so in that case the callback is not called.
+                        // The continuation is waited on, so an exception thrown inside it reaches the
+                        // catch below.
                         Task.WhenAll(new[] { addTask, furtherAddTask }).ContinueWith((result) =>
                         {
                             List<FrameMetadataLine> stream1 = result.Result[0];
@@ -387,7 +387,7 @@ namespace qb_media_composer
                             {
                                 callback(true, resultStream1, resultStream2);
                             }
-                        });
+                        }).Wait();
                     }
                     catch (Exception error)
                     {
@@ -654,8 +654,9 @@ namespace qb_media_composer
 
         }
         /// <summary>
-        /// Works the same way as GenerateVideoFrame, but always writes into TempFolder. When
-        /// isLooped is set, the input is looped without end (-stream_loop -1), so times past the
+        /// Works the same way as GenerateVideoFrame, but always writes into TempFolder, with the
+        /// hash code of the video's path in the name, as videos of one name may lie in several
+        /// folders. When isLooped is set, the input is looped without end (-stream_loop -1), so times past the
         /// end wrap around.
         /// </summary>
         public void GenerateFreezeFrame(string videoFullPath, int timingInMS, bool isLooped, Action<object> callback)
@@ -672,7 +673,7 @@ namespace qb_media_composer
                 }
 
                 Task.Run(() => { 
-                    string tFilename = string.Format("{0}_fr2_{1}", Path.GetFileNameWithoutExtension(videoFullPath), timingInMS);
+                    string tFilename = string.Format("{0}_fr2_{1}_{2}", Path.GetFileNameWithoutExtension(videoFullPath), timingInMS, videoFullPath.GetHashCode());
 
                     //cached response?
                     FFMpegResult r = new FFMpegResult();

@@ -41,7 +41,7 @@ namespace qb_media_composer
 
                             callback.Invoke(task.Result.file);
                             return true;
-                        });
+                        }).Wait();
                     }
                     catch (AggregateException e)
                     {
@@ -62,7 +62,7 @@ namespace qb_media_composer
                             File.Delete(listPath);
                             callback.Invoke(task.Result.file);
                             return true;
-                        });
+                        }).Wait();
                     }
                     catch (AggregateException e)
                     {
@@ -760,9 +760,12 @@ namespace qb_media_composer
                 ExternalMessage($"Send Kill render to {m_objRunningProcesses.Keys.Count} renders");
                 foreach (var pid in m_objRunningProcesses.Keys)
                 {
-                    var process = m_objRunningProcesses[pid];
+                    // A render that has exited during the delay may already be removed, or still
+                    // be listed with its process disposed.
+                    if (!m_objRunningProcesses.TryGetValue(pid, out var process)) continue;
                     process.isCancelled = true;
-                    process.process.Kill();
+                    try { process.process.Kill(); }
+                    catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception) { }
                 }
 
                 ExternalMessage("Kill sent to renders");

@@ -212,6 +212,7 @@ namespace qb_media_composer {
                 catch (Exception ex)
                 {
                     ExternalMessage(ex.Message);
+                    callback(false);
                 }
             });
         }
@@ -448,7 +449,7 @@ namespace qb_media_composer {
 
                         if (File.Exists(destFile))
                         {
-                            callback(destFile, "");
+                            callback(destFile, null);
                             return;
                         }
 
@@ -467,7 +468,7 @@ namespace qb_media_composer {
                             return;
                         }
 
-                        callback(task.Result.file, false);
+                        callback(task.Result.file, null);
                     }
                     catch (Exception ex)
                     {
@@ -486,7 +487,7 @@ namespace qb_media_composer {
 
         public Task<FFMpegResult> RunSnipping(string sourceVideoToSnip, string timestampToStartSnipping, int fileIndex)
         {
-            var encodedPart = "-safe 0 -i " + sourceVideoToSnip + " -vcodec copy -acodec copy " + "-ss " + timestampToStartSnipping + " -t 00:00:30 -sn";
+            var encodedPart = "-safe 0 -i " + QuoteCommandLineArgument(sourceVideoToSnip) + " -vcodec copy -acodec copy " + "-ss " + timestampToStartSnipping + " -t 00:00:30 -sn";
             return RunFFMPEG(encodedPart, "\"" + TempFolder + "f30sec" + fileIndex + ".mp4\"");
         }
 
@@ -827,7 +828,8 @@ namespace qb_media_composer {
                 catch (Exception ex)
                 {
                     ExternalMessage("GetCodecString exception: " + ex);
-                    mimeType = GetMimeType(filePath);
+                    callback(false, ex.Message, false);
+                    return;
                 }
 
                 ThreadPool.QueueUserWorkItem(target =>

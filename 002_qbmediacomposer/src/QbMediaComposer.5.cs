@@ -482,12 +482,11 @@ namespace qb_media_composer
                     ExternalMessage(command);
                     // The update factory keeps the existing pid. A rendererKey already present
                     // therefore keeps its original pid and is not replaced by this render's.
-                    m_objActiveRenders.AddOrUpdate(rendererKey, pid,
-                        RetainExistingPidForRendererOnUpdate);
                     // The flag records that this call registered the key, so the catch block
                     // removes it only in that case and never removes an entry owned by another
                     // render.
-                    rendererPidIsChanged = true;
+                    rendererPidIsChanged = m_objActiveRenders.AddOrUpdate(rendererKey, pid,
+                        RetainExistingPidForRendererOnUpdate) == pid;
                     float durationInSeconds = 0;
                     if (preCalculateFrames)
                         durationInSeconds = richMediaGenerator.GetExpectedDurationInSeconds();
@@ -500,7 +499,8 @@ namespace qb_media_composer
                     Task.WaitAll(task);
                     // The key is removed once ffmpeg finishes, before the fallback runs. The
                     // fallback then registers it again for the duration of its own run.
-                    m_objActiveRenders.TryRemove(rendererKey, out _);
+                    if (rendererPidIsChanged)
+                        m_objActiveRenders.TryRemove(rendererKey, out _);
                     rendererPidIsChanged = false;
                     if (VERBOSE_MODE)
                         Console.WriteLine("Done");
@@ -508,7 +508,8 @@ namespace qb_media_composer
                     if (supportEncodingFallback)
                         result = HandleEndoderFallback(task, richMediaGenerator,
                             rendererKey, pid, ref rendererPidIsChanged,
-                            fullResultFilePath, durationInSeconds, extraArguments, isLowPriority: isLowPriority);
+                            fullResultFilePath, durationInSeconds, extraArguments, isLowPriority: isLowPriority,
+                            trimStart: trimStart, trimEnd: trimEnd, extraOutputsCommand: extraOutputsCommand);
                     else
                         result = task.Result;
                     
@@ -536,7 +537,8 @@ namespace qb_media_composer
             RichMediaComposition composer,
             string rendererKey, Guid pid, ref bool rendererPidIsChanged,
             string fullResultFilePath,
-            float durationInSeconds, string extraArguments = "", bool isLowPriority = false)
+            float durationInSeconds, string extraArguments = "", bool isLowPriority = false,
+            int? trimStart = null, int? trimEnd = null, string extraOutputsCommand = "")
         {
             // Only the two hardware-encoder error codes trigger a software re-run. Every other
             // result, including success, is passed back unchanged.
@@ -551,18 +553,17 @@ namespace qb_media_composer
 
                 SetEncoder("software");
 
-                // The fallback command is generated without the trim bounds or the extra outputs
-                // command. A fallback render therefore produces only the primary file, covering
-                // the default range.
-                var command = composer.GenerateFFMpegCommand() + extraArguments;
+                // The fallback command has the same trim bounds and extra outputs as the first run.
+                var command = composer.GenerateFFMpegCommand(trimStart, trimEnd) + extraArguments;
                 ExternalMessage(command);
-                m_objActiveRenders.AddOrUpdate(rendererKey, pid, RetainExistingPidForRendererOnUpdate);
-                rendererPidIsChanged = true;
+                rendererPidIsChanged = m_objActiveRenders.AddOrUpdate(rendererKey, pid,
+                    RetainExistingPidForRendererOnUpdate) == pid;
                 task = RunFFMPEG(command, pid,
-                    fullResultFilePath,
+                    fullResultFilePath, extraOutputsCommand,
                     expectedDuration: durationInSeconds, isLowPriority: isLowPriority);
                 Task.WaitAll(task);
-                m_objActiveRenders.TryRemove(rendererKey, out _);
+                if (rendererPidIsChanged)
+                    m_objActiveRenders.TryRemove(rendererKey, out _);
                 rendererPidIsChanged = false;
                 if (VERBOSE_MODE)
                     Console.WriteLine("Done with software fallback");
@@ -693,6 +694,7 @@ namespace qb_media_composer
                 // The value name is the full ffmpeg path, which marks that executable high-DPI
                 // aware for the current user.
                 key.SetValue(ffmpegPath, "HIGHDPIAWARE");
+                key.Close();
                 ExternalMessage("Set ffmpeg HighDpiAware flag");
                 return true;
             }

@@ -182,9 +182,9 @@ namespace qb_media_composer
 
         /// <summary>
         /// Returns the first "Duration: HH:MM:SS.fff," found in ffmpeg output as whole
-        /// milliseconds, or 0 if none is present. For example 00:01:02.50 gives 60000 + 62500 =
-        /// 62500? No: 0 + 60000 + 2500 = 62500 ms. float.Parse uses the current culture, so a
-        /// decimal-comma culture would misread the fraction.
+        /// milliseconds, or 0 if none is present. For example 00:01:02.50 gives 60000 + 2500 =
+        /// 62500 ms. float.Parse uses the current culture, which the constructor sets to one with
+        /// a decimal point.
         /// </summary>
         private static int GetDurationFromFFMpegOutput(string output)
         {
@@ -211,7 +211,7 @@ namespace qb_media_composer
 
         private Task<FFMpegResult> RunConversionToIntermediate(string filename)
         {
-            string command = "-safe 0 -i " + filename + " -c copy -f mpegts ";
+            string command = "-safe 0 -i " + QuoteCommandLineArgument(filename) + " -c copy -f mpegts ";
             return RunFFMPEG(command, "\"" + TempFolder + filename + ".ts\"");
         }
 
@@ -274,12 +274,12 @@ namespace qb_media_composer
                         result.separateOutput += e.Data + "\r\n";
                         return;
                     }
-                    result.output += e.Data + "\r\n";
+                    lock (tcs) result.output += e.Data + "\r\n";
                 };
 
                 process.ErrorDataReceived += (s, e) =>
                 {
-                    result.output += e.Data + "\r\n";
+                    lock (tcs) result.output += e.Data + "\r\n";
                     // Progress and issue evaluation run only when a positive expectedDuration was
                     // passed. A zero duration would make the progress fraction divide by zero, and
                     // it also turns off the repeated-issue stop. Each check is wrapped on its own
@@ -450,12 +450,12 @@ namespace qb_media_composer
                         result.separateOutput += e.Data + "\r\n";
                         return;
                     }
-                    result.output += e.Data + "\r\n";
+                    lock (tcs) result.output += e.Data + "\r\n";
                 };
 
                 process.ErrorDataReceived += (s, e) =>
                 {
-                    result.output += e.Data + "\r\n";
+                    lock (tcs) result.output += e.Data + "\r\n";
                 };
 
                 // Same lifecycle as RunFFMPEG but with no log file, progress or issue checks. When

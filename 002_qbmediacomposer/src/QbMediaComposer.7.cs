@@ -122,7 +122,7 @@ namespace qb_media_composer
                         Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(dir, destDir, true);
                         // progress
                         if ((index++) % 5 == 0)
-                            this.LerpNotifyById(progressId, 0.75, 1.00, index / count);
+                            this.LerpNotifyById(progressId, 0.00, 1.00, index / count);
                     });
                     // Progress notify
                     this.LerpNotifyById(progressId, 0.00, 1.00, index / count);

@@ -386,6 +386,7 @@ namespace qb_media_composer
             }
             catch (Exception e)
             {
+                cbResult(e.ToString());
                 return e.ToString();
             }
         }
@@ -718,7 +719,7 @@ namespace qb_media_composer
                 try
                 {
                     string inputFilenameNoExt = Path.GetFileNameWithoutExtension(inputFile);
-                    string parameterizedOutputFilePath = Path.Combine(Path.GetDirectoryName(inputFile), inputFilenameNoExt + $"_seekable.{Path.GetExtension(inputFile)}");
+                    string parameterizedOutputFilePath = Path.Combine(Path.GetDirectoryName(inputFile), inputFilenameNoExt + $"_seekable{Path.GetExtension(inputFile)}");
                     string encodingSnippet = $"-movflags faststart+frag_keyframe -g 30  -c:a copy {GetVideoEncodingSnippet(8f)}";
 
                     string inputArg = $"-i {QuoteArgument(inputFile)} {encodingSnippet}";
@@ -727,7 +728,9 @@ namespace qb_media_composer
                     Task<FFMpegResult> taskResult = RunFFMPEG(inputArg, parameterizedOutputFilePath);
                     Task.WaitAll(new Task[] { taskResult });
 
-                    if (!File.Exists(parameterizedOutputFilePath)) {
+                    // A failed run can leave a partial file, which must not replace the input.
+                    if (taskResult.Result.exitCode != 0 || !File.Exists(parameterizedOutputFilePath)) {
+                        File.Delete(parameterizedOutputFilePath);
                         callback(new FFMpegResult { error = "file-not-generated"});
                         return;
                     }

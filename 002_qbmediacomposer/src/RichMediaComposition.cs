@@ -192,7 +192,7 @@ namespace qb_media_composer
 
                 }
             }
-            internal string ToAnimationString(bool isWithoutSetters = false)
+            internal string ToAnimationString(bool isWithoutSetters = false, int varIndex = 0)
             {
                 float startInSeconds = this.start / 1000.0f;
                 float endInSeconds = this.end / 1000.0f;
@@ -220,7 +220,7 @@ namespace qb_media_composer
 
                 foreach (VectorInfo vector in this.vectors)
                 {
-                    vector.timeConstant = "ld(0)";
+                    vector.timeConstant = string.Format("ld({0})", varIndex);
                     if (this.originalCanvasSize == null && this.outputRenderSize == null)
                         vector.ratio = this.ratio;
                 }
@@ -1005,6 +1005,11 @@ namespace qb_media_composer
                         this.AddSfxFilter(filterInfo);
                         break;
                     case "mute":
+                        if (this.noAudio)
+                        {
+                            break;
+                        }
+
                         this.AddMuteFilter(filterInfo);
                         break;
                     case "mirror":
@@ -1776,13 +1781,16 @@ namespace qb_media_composer
             float durationInSeconds = (endInSeconds - startInSeconds);
 
             if (speed > 1.0f) {
-                totalElapsedVideo -= durationInSeconds * (1.0f / speed);
+                totalElapsedVideo -= durationInSeconds * (1.0f - 1.0f / speed);
             } else {
                 totalElapsedVideo += durationInSeconds * ((1.0f / speed) - 1);
             }
             
-            filterGraph.Add(FFMpegFilter.Name("setpts").Input(videoInputName).AddArgument(string.Format("(PTS-STARTPTS)/{0}", speed))
-                .Output(videoOutputName));
+            Tuple<FFMpegFilterChain, Action> restore = SplitStreamForTrimmedEffect(filterGraph, "speed",
+                startInSeconds, endInSeconds, videoInputName, videoOutputName);
+            filterGraph.Add(restore.Item1.Chain(FFMpegFilter.Name("setpts").AddArgument(string.Format("(PTS-STARTPTS)/{0}", speed)))
+                .Output("speed"));
+            restore.Item2.Invoke();
 
             if (!noAudio) {
                 double currentSpeed = filterInfo.scale.GetUniformScale();
@@ -1794,13 +1802,16 @@ namespace qb_media_composer
                     currentSpeedStr = "sqrt(" + currentSpeedStr + ")";
                     numberOfTempoFilters *= 2;
                 }
-                FFMpegFilterChain tempoFilterChain = new FFMpegFilterChain();
+                restore = SplitStreamForTrimmedEffect(filterGraph, "aspeed",
+                    startInSeconds, endInSeconds, audioInputName, audioOutputName, isVideo: false);
+                FFMpegFilterChain tempoFilterChain = restore.Item1;
                 while (numberOfTempoFilters-- > 0) {
                     tempoFilterChain.Chain(FFMpegFilter.Name("atempo")
                         .AddArgument(currentSpeedStr));
                 }
-                filterGraph.Add(tempoFilterChain.Input(audioInputName).Chain(FixPresentationTimestamp(true))
-                    .Output(audioOutputName));
+                filterGraph.Add(tempoFilterChain.Chain(FixPresentationTimestamp(true))
+                    .Output("aspeed"));
+                restore.Item2.Invoke();
             }
             
         }
@@ -2263,7 +2274,7 @@ namespace qb_media_composer
                         animation.ratio = ratio;
                         animation.timeConstant = "t";
                         animation.isVerticalAnimation = isVerticalVector;
-                        settersString.Add(animation.GetRelativeTimeVaribleSetter());
+                        settersString.Add(animation.GetRelativeTimeVaribleSetter(settersString.Count));
                     }
                 });
                 animationsList.ForEach(delegate(RepeatableAnimation animation)
@@ -2275,7 +2286,7 @@ namespace qb_media_composer
                             animation.RecalculateCoordinatesIfNeeded(isVerticalVector);
                         }
                         
-                        parts.Add(animation.ToAnimationString(true));
+                        parts.Add(animation.ToAnimationString(true, parts.Count));
                     }
                 });
                 defaultExpression = "'" + string.Join(" ", settersString)+ string.Join("+", parts) + finalModifier + "'";
