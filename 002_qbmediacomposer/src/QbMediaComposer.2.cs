@@ -656,8 +656,8 @@ namespace qb_media_composer
         /// <summary>
         /// Works the same way as GenerateVideoFrame, but always writes into TempFolder, with the
         /// hash code of the video's path in the name, as videos of one name may lie in several
-        /// folders. When isLooped is set, the input is looped without end (-stream_loop -1), so times past the
-        /// end wrap around.
+        /// folders. When isLooped is set, the input is looped without end (-stream_loop -1), so
+        /// times past the end wrap around.
         /// </summary>
         public void GenerateFreezeFrame(string videoFullPath, int timingInMS, bool isLooped, Action<object> callback)
         {
