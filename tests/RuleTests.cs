@@ -65,8 +65,8 @@ namespace Tests
             var progress = new List<object>();
             composer.OnFFmpegRenderProgress += (id, value) => progress.Add(value);
             Guid pid = Guid.NewGuid();
-            Private.Call(composer, "EvalAndNotifyOnRenderProgess", "frame=  750 fps= 25 q=28.0 size=    1024kB time=00:00:30.00 bitrate= 279.6kbits/s", 120f, pid);
-            Private.Call(composer, "EvalAndNotifyOnRenderProgess", "frame=    0 fps=0.0 q=0.0 size=N/A time=N/A bitrate=N/A", 120f, pid);
+            Private.Call(composer, "EvalAndNotifyOnRenderProgress", "frame=  750 fps= 25 q=28.0 size=    1024kB time=00:00:30.00 bitrate= 279.6kbits/s", 120f, pid);
+            Private.Call(composer, "EvalAndNotifyOnRenderProgress", "frame=    0 fps=0.0 q=0.0 size=N/A time=N/A bitrate=N/A", 120f, pid);
             Thread.Sleep(200);
 
             Assert.Equal(new object[] { 0.25f }, progress);
@@ -104,7 +104,7 @@ namespace Tests
             QbMediaComposer.FFMpegResult Fallback(string error, int? trimStart = null, string extraOutputsCommand = "")
             {
                 object[] args = { Task.FromResult(new QbMediaComposer.FFMpegResult { error = error }), composition, "Fallback", Guid.NewGuid(), false, "\"" + folder + error + ".mp4\"", 0f, "", false, trimStart, null, extraOutputsCommand };
-                return (QbMediaComposer.FFMpegResult)Private.Call(composer, "HandleEndoderFallback", args);
+                return (QbMediaComposer.FFMpegResult)Private.Call(composer, "HandleEncoderFallback", args);
             }
 
             composer.SetEncoder("nvidia");

@@ -443,7 +443,7 @@ namespace qb_media_composer
             }
         }
 
-        class MyWebClient : WebClient
+        class TimeoutWebClient : WebClient
         {
             protected override WebRequest GetWebRequest(Uri uri)
             {
@@ -560,7 +560,7 @@ namespace qb_media_composer
         }
 
         [DataContract]
-        internal class FFProbeForamt
+        internal class FFProbeFormat
         {
             /// <summary>
             /// ffprobe reports numbers as strings, so they stay strings here and are parsed by the
@@ -580,7 +580,7 @@ namespace qb_media_composer
             internal FFProbeStream[] streams;
 
             [DataMember]
-            internal FFProbeForamt format;
+            internal FFProbeFormat format;
         }
 
         [DataContract]
@@ -634,7 +634,7 @@ namespace qb_media_composer
             }
         }
 
-        internal class StatefullProcess {
+        internal class StatefulProcess {
             internal Guid pid;
             internal Process process;
             internal bool isCancelled;
@@ -699,7 +699,7 @@ namespace qb_media_composer
             public int latestSpeechEndMS;
         }
 
-        enum VideoOutroos
+        enum VideoOutros
         {
             IntelMog = 1,
         }

@@ -64,17 +64,17 @@ namespace qb_media_composer
                         if (width % 2 == 1) width += 1;
                         if (height % 2 == 1) height += 1;
 
-                        string iH265 = "";
+                        string decodingSnippet = "";
                         // Only .mp4 inputs get the extra decoding options placed before -i.
                         if (Path.GetExtension(inputFile).ToLower().Equals(".mp4"))
                         {
-                            iH265 = GetVideoDecodingSnippet() + " ";
+                            decodingSnippet = GetVideoDecodingSnippet() + " ";
                         }
                         // force_original_aspect_ratio=decrease shrinks the picture to fit inside
                         // width by height, and pad centers it within that box. Output is fixed at
                         // 30 fps with a keyframe interval of 30, which gives one keyframe per
                         // second.
-                        string commandToUse = iH265 + "-i " + QuoteCommandLineArgument(inputFile) + " " + string.Format("-vf \"scale={0}:{1}:force_original_aspect_ratio=decrease, pad={2}:{3}:(ow - iw) / 2:(oh - ih) / 2\" ", width, height, width, height)
+                        string commandToUse = decodingSnippet + "-i " + QuoteCommandLineArgument(inputFile) + " " + string.Format("-vf \"scale={0}:{1}:force_original_aspect_ratio=decrease, pad={2}:{3}:(ow - iw) / 2:(oh - ih) / 2\" ", width, height, width, height)
                             + "-movflags faststart+frag_keyframe -g 30  -r 30 " + GetVideoEncodingSnippet(8);
                         ExternalMessage(commandToUse);
 
@@ -294,15 +294,15 @@ namespace qb_media_composer
 
                         // The two measurements run one after the other, and each is waited on in
                         // turn. By the time WhenAll is reached, both tasks are already complete.
-                        Task<List<FrameMetadataLine>> addTask = GetRMS_LevelPerFrameOfVideo(input1);
-                        Task.WaitAll(addTask);
+                        Task<List<FrameMetadataLine>> firstLevelsTask = GetRMS_LevelPerFrameOfVideo(input1);
+                        Task.WaitAll(firstLevelsTask);
 
-                        Task<List<FrameMetadataLine>> furtherAddTask = GetRMS_LevelPerFrameOfVideo(input2);
-                        Task.WaitAll(furtherAddTask);
+                        Task<List<FrameMetadataLine>> secondLevelsTask = GetRMS_LevelPerFrameOfVideo(input2);
+                        Task.WaitAll(secondLevelsTask);
 
                         // The continuation is waited on, so an exception thrown inside it reaches the
                         // catch below.
-                        Task.WhenAll(new[] { addTask, furtherAddTask }).ContinueWith((result) =>
+                        Task.WhenAll(new[] { firstLevelsTask, secondLevelsTask }).ContinueWith((result) =>
                         {
                             List<FrameMetadataLine> stream1 = result.Result[0];
                             List<FrameMetadataLine> stream2 = result.Result[1];
@@ -418,7 +418,7 @@ namespace qb_media_composer
             {
                 Task.Run(() =>
                 {
-                    string tmpFlePath = string.Format("CFS_{0}.txt", fullFilePath.GetHashCode());
+                    string resultFileName = string.Format("CFS_{0}.txt", fullFilePath.GetHashCode());
 
                     string sBandpassChain = new FFMpegFilterChain().Chain(FFMpegFilter.Name("lowpass").AddArgument(lowpass))
                         .Chain(FFMpegFilter.Name("highpass").AddArgument(highpass)).Chain(FFMpegFilter.Name("silencedetect").AddNamedArgument("n", noiseLevel).AddNamedArgument("d", silenceDuration)).ToString();
@@ -426,7 +426,7 @@ namespace qb_media_composer
                     string command = "-vn -hwaccel dxva2 -i " + QuoteCommandLineArgument(fullFilePath) + " -af " + QuoteCommandLineArgument(sBandpassChain) + " -f null -";
                     try
                     {
-                        GetCachedFFMPEGResult(command, tmpFlePath, (output) =>
+                        GetCachedFFMPEGResult(command, resultFileName, (output) =>
                        {
                            try
                            {
@@ -436,15 +436,15 @@ namespace qb_media_composer
                                // Each silencedetect line gives either a silence_start value, or a
                                // silence_end value with its silence_duration. The regex captures
                                // whichever of the two is present.
-                               List<Dictionary<string, string>> capturesList1 = GetRegExCaptureGroupsAsDictionaries(output,
+                               List<Dictionary<string, string>> silenceCaptures = GetRegExCaptureGroupsAsDictionaries(output,
                                    new Regex(Regex.Escape("[") + @"silencedetect @ [0-9a-f]{16}" + Regex.Escape("]") + @" (?:silence_start: (?<start>[\d\.]*))?(?:silence_end: (?<end>[\d\.]*) " + Regex.Escape("|") + @" silence_duration: (?<duration>[\d\.]*))?")
                                    , "start", "end", "duration");
 
-                               float totalSilenceMS = capturesList1.Where(line => line.ContainsKey("duration"))
+                               float totalSilenceMS = silenceCaptures.Where(line => line.ContainsKey("duration"))
                                    .Select(line => float.Parse(line["duration"])).Sum() * 1000; //duration are in seconds
-                               List<float> silenceStart = capturesList1.Where(line => line.ContainsKey("start"))
+                               List<float> silenceStart = silenceCaptures.Where(line => line.ContainsKey("start"))
                                    .Select(line => float.Parse(line["start"])).ToList(); //duration are in seconds
-                               List<float> silenceEnd = capturesList1.Where(line => line.ContainsKey("end"))
+                               List<float> silenceEnd = silenceCaptures.Where(line => line.ContainsKey("end"))
                                    .Select(line => float.Parse(line["end"])).ToList(); //duration are in seconds
                                //only evaluate mmediate silence before speech
                                int speechMinimum = 0;
@@ -502,11 +502,11 @@ namespace qb_media_composer
             {
                 Task.Run(() =>
                 {
-                    string tmpFlePath = string.Format("MDoMI_{0}.txt", fullFilePath.GetHashCode());
+                    string resultFileName = string.Format("MDoMI_{0}.txt", fullFilePath.GetHashCode());
                     string command = "-i " + QuoteCommandLineArgument(fullFilePath) + " -f ffmetadata -";
                     try
                     {
-                        GetCachedFFMPEGResult(command, tmpFlePath, (output) =>
+                        GetCachedFFMPEGResult(command, resultFileName, (output) =>
                         {
                             try
                             {

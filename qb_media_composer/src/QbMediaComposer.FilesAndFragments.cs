@@ -251,7 +251,7 @@ namespace qb_media_composer {
             {
                 try
                 {
-                    List<string> mypaths = new List<string>();
+                    List<string> downloadedPaths = new List<string>();
                 
                     foreach ( var downResult in task.Result )
                     {
@@ -259,10 +259,10 @@ namespace qb_media_composer {
                         {
                             ExternalMessage("Failed downlaoding audio " + downResult.Item2); 
                         }
-                        mypaths.Add(downResult.Item2);
+                        downloadedPaths.Add(downResult.Item2);
 
                     }
-                    callback(mypaths.ToArray());
+                    callback(downloadedPaths.ToArray());
                 }
                 catch (Exception ex)
                 {
@@ -381,7 +381,7 @@ namespace qb_media_composer {
                                 callback(false, task.Result.error, false);
                                 return;
                             }
-                            if (string.IsNullOrEmpty(task.Result.file) || !task.Result.file.Split(new[] { MULTIPLE_OUTPUTS_SEPERATOR }, StringSplitOptions.None).All(File.Exists))
+                            if (string.IsNullOrEmpty(task.Result.file) || !task.Result.file.Split(new[] { MULTIPLE_OUTPUTS_SEPARATOR }, StringSplitOptions.None).All(File.Exists))
                             {
                                 callback(false, "Failed to create first segment", false);
                                 return;
@@ -566,7 +566,7 @@ namespace qb_media_composer {
             FileInfo info = new FileInfo(resultFilePath);
             info.Refresh();
             
-            Task<FFMpegResult> r_task;
+            Task<FFMpegResult> runTask;
             // if already cached, return it
             if (info.Exists && info.Length > 10)
             {
@@ -587,10 +587,10 @@ namespace qb_media_composer {
                 }
             }
 
-            if ( !isFFProbe ) r_task = RunFFMPEG(command, pid, "", "", isSeparateOutputOnly);
-            else r_task = RunFFProbe(command, pid, isSeparateOutputOnly);
+            if ( !isFFProbe ) runTask = RunFFMPEG(command, pid, "", "", isSeparateOutputOnly);
+            else runTask = RunFFProbe(command, pid, isSeparateOutputOnly);
 
-            return r_task.ContinueWith( (task) =>
+            return runTask.ContinueWith( (task) =>
             {
                 if (task.Result.error != null)
                 {

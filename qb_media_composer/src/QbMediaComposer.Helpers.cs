@@ -211,7 +211,7 @@ namespace qb_media_composer
                             var durationVideoInMs = durationInMs;
                             var height = 0;
                             var width = 0;
-                            float pixelRadio = 1;
+                            float pixelRatio = 1;
                             var frameRate = 30;
                             var vfrMode = false;
                             string outVideoContainer = "";
@@ -223,8 +223,8 @@ namespace qb_media_composer
                                     (long) (float.Parse(videoInfo.duration) * 1000);
                                 height = videoInfo.height ?? 0;
                                 width = videoInfo.width ?? 0;
-                                pixelRadio = GetFractionValue(
-                                    videoInfo.sample_aspect_ratio, pixelRadio, ":");
+                                pixelRatio = GetFractionValue(
+                                    videoInfo.sample_aspect_ratio, pixelRatio, ":");
                                 outVideoContainer = videoInfo.codec_name;
                                 var frameDuration = GetFractionValue(
                                     videoInfo.r_frame_rate, frameRate, "/");
@@ -258,7 +258,7 @@ namespace qb_media_composer
                                 frameRate,
                                 vfrMode,
                                 streamTypes,
-                                radio = pixelRadio,
+                                radio = pixelRatio,
                                 bitrate
                             };
 
@@ -277,7 +277,7 @@ namespace qb_media_composer
         }
 
         private float GetFractionValue(string expression, float defaultValue,
-            string seperator)
+            string separator)
         {
             var outVal = defaultValue;
             if (expression == null) return outVal;
@@ -286,7 +286,7 @@ namespace qb_media_composer
                 // Empty parts are dropped, and a missing part, a non-integer part or a zero
                 // denominator keeps defaultValue. For example, "16:9" with ":" gives about 1.778,
                 // and "0/0" returns the default.
-                var fraction = expression.Split(new[] {seperator},
+                var fraction = expression.Split(new[] {separator},
                     StringSplitOptions.RemoveEmptyEntries);
                 var numerator = int.Parse(fraction[0]);
                 var denominator = int.Parse(fraction[1]);
@@ -506,7 +506,7 @@ namespace qb_media_composer
                         Console.WriteLine("Done");
 
                     if (supportEncodingFallback)
-                        result = HandleEndoderFallback(task, richMediaGenerator,
+                        result = HandleEncoderFallback(task, richMediaGenerator,
                             rendererKey, pid, ref rendererPidIsChanged,
                             fullResultFilePath, durationInSeconds, extraArguments, isLowPriority: isLowPriority,
                             trimStart: trimStart, trimEnd: trimEnd, extraOutputsCommand: extraOutputsCommand);
@@ -533,7 +533,7 @@ namespace qb_media_composer
             return previous;
         }
 
-        private FFMpegResult HandleEndoderFallback(Task<FFMpegResult> task,
+        private FFMpegResult HandleEncoderFallback(Task<FFMpegResult> task,
             RichMediaComposition composer,
             string rendererKey, Guid pid, ref bool rendererPidIsChanged,
             string fullResultFilePath,
@@ -606,10 +606,10 @@ namespace qb_media_composer
 
             try
             {
-                // result.file may list several outputs joined by MULTIPLE_OUTPUTS_SEPERATOR, and
+                // result.file may list several outputs joined by MULTIPLE_OUTPUTS_SEPARATOR, and
                 // there must be at least one, every one of them existing, for the render to count
                 // as successful.
-                string[] outputs = result.file.Split(new[] {MULTIPLE_OUTPUTS_SEPERATOR},
+                string[] outputs = result.file.Split(new[] {MULTIPLE_OUTPUTS_SEPARATOR},
                         StringSplitOptions.RemoveEmptyEntries);
                 if (outputs.Length > 0 && outputs.All(File.Exists))
                 {
@@ -781,7 +781,7 @@ namespace qb_media_composer
             if (File.Exists(destination)) return true;
             try
             {
-                var webClient = new MyWebClient();
+                var webClient = new TimeoutWebClient();
                 webClient.DownloadFileCompleted += AudioDownloadCompleted;
                 webClient.DownloadFile(new Uri(sourcePath), destination);
                 return true;
@@ -807,7 +807,7 @@ namespace qb_media_composer
             {
                 try
                 {
-                    var webClient = new MyWebClient();
+                    var webClient = new TimeoutWebClient();
                     webClient.DownloadFileCompleted +=
                         (sender, e) =>
                         {

@@ -19,18 +19,18 @@ namespace qb_media_composer
             // The bitrate is in megabits and rounded up, so 7.2 becomes 8M. A value of 0 or below
             // drops the rate cap: nvenc then has no maxrate, qsv no -b:v, and libx264 switches to
             // the fast/crf 17 quality mode.
-            int cnBitrate = (int)Math.Ceiling(p_flBitrate);
+            int roundedBitrate = (int)Math.Ceiling(p_flBitrate);
             switch (encoder)
             {
                 case "nvidia":
-                    return "-c:v h264_nvenc -bf 2 -rc vbr -preset:v p5 -tune hq -cq 28 " + (cnBitrate > 0 ? $"-qmin 0 -maxrate {cnBitrate}M " : "") + "-vsync 2";
+                    return "-c:v h264_nvenc -bf 2 -rc vbr -preset:v p5 -tune hq -cq 28 " + (roundedBitrate > 0 ? $"-qmin 0 -maxrate {roundedBitrate}M " : "") + "-vsync 2";
                 case "intel":
-                    return "-c:v h264_qsv " + (cnBitrate > 0 ? $"-b:v {cnBitrate}M " : "") + "-look_ahead 1 -vsync 2";
+                    return "-c:v h264_qsv " + (roundedBitrate > 0 ? $"-b:v {roundedBitrate}M " : "") + "-look_ahead 1 -vsync 2";
                 // The misspelled "sofware" label has no effect on behaviour, because any value
                 // that is not nvidia or intel falls to the libx264 default.
                 case "sofware":
                 default:
-                    return "-c:v libx264 " + (cnBitrate > 0 ? $"-preset:v superfast -crf 26 -maxrate {cnBitrate}M" : "-preset:v fast -crf 17") + " -vsync 2";
+                    return "-c:v libx264 " + (roundedBitrate > 0 ? $"-preset:v superfast -crf 26 -maxrate {roundedBitrate}M" : "-preset:v fast -crf 17") + " -vsync 2";
             }
         }
 
@@ -288,11 +288,11 @@ namespace qb_media_composer
                     {
                         try
                         {
-                            EvalAndNotifyOnRenderProgess(e.Data, expectedDuration, pid);
+                            EvalAndNotifyOnRenderProgress(e.Data, expectedDuration, pid);
                         }
                         catch (Exception ex)
                         {
-                            Console.WriteLine("EvalAndNotifyOnRenderProgessError: " + ex);
+                            Console.WriteLine("EvalAndNotifyOnRenderProgressError: " + ex);
                         }
                         try
                         {
@@ -335,7 +335,7 @@ namespace qb_media_composer
                     List<string> potentialOutputs = GetRegExSubStringAllMatches(result.output, new Regex(@"Output #\d+, .*, to '(?<outputPath>.*)':"), "outputPath");
                     List<string> potentialSegments = GetRegExSubStringAllMatches(result.output, new Regex(Regex.Escape("[") + @"segment @ [0-9a-f]*" + Regex.Escape("]") + @" Opening '(?<segmentPath>.*)' for writing"), "segmentPath");
                     List<string> files = potentialOutputs.Where(file => !file.Contains("%")).Concat(potentialSegments).Distinct().ToList();
-                    result.file = string.Join(MULTIPLE_OUTPUTS_SEPERATOR, files);
+                    result.file = string.Join(MULTIPLE_OUTPUTS_SEPARATOR, files);
                     Regex asciiRegex = new Regex(@"[^\x00-\x7F]+");
                     // Once non-ASCII characters show up in the parsed paths, the quoted "-y"
                     // targets from the command line are used in their place. This happens only
@@ -345,7 +345,7 @@ namespace qb_media_composer
                         List<string> correctAsciiFiles = GetRegExSubStringAllMatches(command, new Regex(@"-y ""(?<output>[^""]*)"""), "output");
                         if(files.Count == correctAsciiFiles.Count)
                         {
-                            result.file = string.Join(MULTIPLE_OUTPUTS_SEPERATOR, correctAsciiFiles);
+                            result.file = string.Join(MULTIPLE_OUTPUTS_SEPARATOR, correctAsciiFiles);
                         }
                     }
                     Action<object> extraCallback = null;
@@ -382,7 +382,7 @@ namespace qb_media_composer
                     {
                         process.Dispose();
                     }
-                    StatefullProcess tmpProc;
+                    StatefulProcess tmpProc;
                     m_objRunningProcesses.TryRemove(pid, out tmpProc);
                     if(extraCallback != null)
                     {
@@ -391,7 +391,7 @@ namespace qb_media_composer
                 };
                 // The process is registered before Start, so that the Exited handler of even a
                 // very short run finds its entry and removes it.
-                m_objRunningProcesses.TryAdd(pid,new StatefullProcess{ process=process,pid=pid,isCancelled = false});
+                m_objRunningProcesses.TryAdd(pid,new StatefulProcess{ process=process,pid=pid,isCancelled = false});
                 process.Start();
                 if (isLowPriority)
                 {
@@ -410,7 +410,7 @@ namespace qb_media_composer
                 {
                     process.Dispose();
                 }
-                StatefullProcess tmpProc;
+                StatefulProcess tmpProc;
                 m_objRunningProcesses.TryRemove(pid, out tmpProc);
             }
             return tcs.Task;
@@ -506,14 +506,14 @@ namespace qb_media_composer
                     {
                         process.Dispose();
                     }
-                    StatefullProcess tmpProc;
+                    StatefulProcess tmpProc;
                     m_objRunningProcesses.TryRemove(pid, out tmpProc);
                     if(extraCallback != null)
                     {
                         Task.Run(() => extraCallback.Invoke("cancelled"));
                     }
                 };
-                m_objRunningProcesses.TryAdd(pid, new StatefullProcess { process = process,pid=pid,isCancelled=false });
+                m_objRunningProcesses.TryAdd(pid, new StatefulProcess { process = process,pid=pid,isCancelled=false });
                 process.Start();
                 if (isLowPriority)
                 {
@@ -532,7 +532,7 @@ namespace qb_media_composer
                 {
                     process.Dispose();
                 }
-                StatefullProcess tmpProc;
+                StatefulProcess tmpProc;
                 m_objRunningProcesses.TryRemove(pid, out tmpProc);
             }
             return tcs.Task;
@@ -613,7 +613,7 @@ namespace qb_media_composer
             return "part_" + firstMinute + "_" + secondMinute + ".mp4";
         }
 
-        private void EvalAndNotifyOnRenderProgess(string logLine, float totalExpectedDurationInSeconds, Guid guid)
+        private void EvalAndNotifyOnRenderProgress(string logLine, float totalExpectedDurationInSeconds, Guid guid)
         {
             // Parses an ffmpeg progress line. "time=N/A" yields no groups and so no notification.
             // The fraction is processed seconds over expected seconds, not a percentage: 30 s of

@@ -25,13 +25,13 @@ namespace qb_media_composer
         private readonly string TEMP_FOLDER = Path.GetTempPath() + "MedalTemp\\";
         private readonly int MAX_FULL_LOAD_FILE_SIZE_IN_BYTES = (int)(Math.Pow(1024, 2) * 450); // <-- File with size above 450MB will not be loaded to memory 
         private readonly string[] SUPPORTED_VIDEO_FILE_EXTENSIONS = { ".mov", ".mp4", ".asf", ".avi", ".mpeg", ".mpeg4", ".mpg", ".ts", ".mkv" };
-        private readonly ConcurrentDictionary<Guid, StatefullProcess> m_objRunningProcesses = new ConcurrentDictionary<Guid, StatefullProcess>();
+        private readonly ConcurrentDictionary<Guid, StatefulProcess> m_objRunningProcesses = new ConcurrentDictionary<Guid, StatefulProcess>();
         private ConcurrentDictionary<string, System.Guid> m_objActiveRenders = new ConcurrentDictionary<string, Guid>();
 
         private const string FRAGMENT_VIDEO_SNIPPET = "-movflags frag_keyframe+empty_moov+default_base_moof";
         private const string SEEKABLE_MOVFLAGS_AND_GOP = "-movflags faststart+frag_keyframe -g 30 ";
         private const string SINGLE_FRAME_OUTPUT = "-frames:v 1";
-        private const string MULTIPLE_OUTPUTS_SEPERATOR = "|||";
+        private const string MULTIPLE_OUTPUTS_SEPARATOR = "|||";
         private string encoder = "software";
 
         private const string WEBM_VIDEO_ENCODING_SNIPPET = "-c:v libvpx-vp9 -b:v 1400K -crf 23 -threads 4 -cpu-used 4 -deadline 1 -speed 2 -tile-columns 6 -frame-parallel 1 -auto-alt-ref 1 -lag-in-frames 4";
@@ -551,8 +551,8 @@ namespace qb_media_composer
 
             string outroRelPath = "";
 
-            VideoOutroos requestedOutro = (VideoOutroos)outro;
-            if (requestedOutro == VideoOutroos.IntelMog)
+            VideoOutros requestedOutro = (VideoOutros)outro;
+            if (requestedOutro == VideoOutros.IntelMog)
             {
                 outroRelPath = "./fonts/intel_outro.mp4";
             }

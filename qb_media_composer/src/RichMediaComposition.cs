@@ -28,7 +28,7 @@ namespace qb_media_composer
         private FFMpegFilterGraph otherFiltersGraph;
         private FFMpegFilter videoConcatFilter;
         private FFMpegFilter audioConcatFilter;
-        private FFMpegFilter audioMixFitler = null;
+        private FFMpegFilter audioMixFilter = null;
         private int currentInputIndex = 0;
 
         private float totalElapsedVideo = 0.0f;
@@ -137,7 +137,7 @@ namespace qb_media_composer
                     {
                         vector.timeConstant = timeConstant;
                         vector.ratio = ratio;
-                        timings.Add(vector.GetBetweenExperssion(true));
+                        timings.Add(vector.GetBetweenExpression(true));
                     }
 
                     return "(" + String.Join("+", timings) + ")";
@@ -148,7 +148,7 @@ namespace qb_media_composer
                 return GetFromUntilTimesExpression(startInSeconds, endInSeconds, timeConstant);
             }
 
-            internal string GetRelativeTimeVaribleSetter(int varIndex = 0)
+            internal string GetRelativeTimeVariableSetter(int varIndex = 0)
             {
                 if (this.duration == 0)
                 {
@@ -215,7 +215,7 @@ namespace qb_media_composer
                 string startSetter = string.Empty;
                 if (!isWithoutSetters)
                 {
-                    startSetter = GetRelativeTimeVaribleSetter();
+                    startSetter = GetRelativeTimeVariableSetter();
                 }
 
                 foreach (VectorInfo vector in this.vectors)
@@ -261,7 +261,7 @@ namespace qb_media_composer
                 this.timeConstant = "t";
             }
 
-            internal string GetBetweenExperssion(bool isGteLt = false)
+            internal string GetBetweenExpression(bool isGteLt = false)
             {
                 float startInSeconds = this.start / 1000.0f;
                 float endInSeconds = this.end / 1000.0f;
@@ -301,7 +301,7 @@ namespace qb_media_composer
                 }
 
                 string timeCondition = GetFromUntilTimesExpression(startInSeconds, endInSeconds, this.timeConstant);
-                string normlizedTimeConstant = startInSeconds == 0.0f ? this.timeConstant : String.Format("({0}-{1})", this.timeConstant, startInSeconds);
+                string normalizedTimeConstant = startInSeconds == 0.0f ? this.timeConstant : String.Format("({0}-{1})", this.timeConstant, startInSeconds);
                 if (function == "lerp")
                 {
                     if (startingValue == finalValue)
@@ -312,19 +312,19 @@ namespace qb_media_composer
                         }
                         return string.Format("{0}*{1}", timeCondition, startingValue);
                     }
-                    string diffString1 = endInSeconds - startInSeconds == 0 || endInSeconds - startInSeconds == 1 ? "" : string.Format("/{0}", (endInSeconds - startInSeconds));
+                    string durationDivisor = endInSeconds - startInSeconds == 0 || endInSeconds - startInSeconds == 1 ? "" : string.Format("/{0}", (endInSeconds - startInSeconds));
                     if (startingValue != 0.0f)
                     {
-                        return timeCondition + "*lerp(" + string.Format("{0}, {1}, ", startingValue, finalValue) + normlizedTimeConstant + diffString1 + ")";
+                        return timeCondition + "*lerp(" + string.Format("{0}, {1}, ", startingValue, finalValue) + normalizedTimeConstant + durationDivisor + ")";
                     }
                     if (finalValue != 1.0f)
                     {
-                        return timeCondition + "*(" + string.Format("{0}*(", finalValue) + normlizedTimeConstant + diffString1 + "))";
+                        return timeCondition + "*(" + string.Format("{0}*(", finalValue) + normalizedTimeConstant + durationDivisor + "))";
                     }
-                    return timeCondition + "*(" + normlizedTimeConstant + diffString1 + ")";
+                    return timeCondition + "*(" + normalizedTimeConstant + durationDivisor + ")";
                 }
 
-                return timeCondition + "*" + function + "(" + normlizedTimeConstant + "," + string.Format("{0}, {1}, ", startingValue, finalValue - startingValue)
+                return timeCondition + "*" + function + "(" + normalizedTimeConstant + "," + string.Format("{0}, {1}, ", startingValue, finalValue - startingValue)
                        + string.Format("{0}", (endInSeconds - startInSeconds)) + ")";
             }
         }
@@ -750,7 +750,7 @@ namespace qb_media_composer
             this.stickerOverlayFilterGraph = new FFMpegFilterGraph();
             this.otherFiltersGraph = new FFMpegFilterGraph();
             this.currentInputIndex = 0;
-            this.audioMixFitler = null;
+            this.audioMixFilter = null;
             this.includesGLSL = false;
             bool needsPostConcatFPS = false;
 
@@ -932,7 +932,7 @@ namespace qb_media_composer
 
                 if (this.previousTransitionTimeInSeconds > 0.0f)
                 {
-                    videoInputName = FinishPreviosTransition(videoInputName);
+                    videoInputName = FinishPreviousTransition(videoInputName);
                 }
 
                 if (transitionDurationInSeconds > 0.0f)
@@ -1031,17 +1031,17 @@ namespace qb_media_composer
                         this.AddBlurFilter(filterInfo);
                         break;
                     case "gamma":
-                        this.AddGammaFitler(filterInfo);
+                        this.AddGammaFilter(filterInfo);
                         break;
                     case "image-eq-static":
                     case "image-eq":
-                        this.AddImageAdustFitler(filterInfo);
+                        this.AddImageAdjustFilter(filterInfo);
                         break;
                     case "grayscale":
-                        this.AddGrayscaleFitler(filterInfo);
+                        this.AddGrayscaleFilter(filterInfo);
                         break;
                     case "negate":
-                        this.AddNegateFitler(filterInfo);
+                        this.AddNegateFilter(filterInfo);
 
                         break;
                             
@@ -1053,11 +1053,11 @@ namespace qb_media_composer
                 this.otherFiltersGraph.Add(FFMpegFilter.Name("format").Input("vid").AddNamedArgument("pix_fmts", "yuv420p").Output("vid"));
             }
 
-            if (this.audioMixFitler != null)
+            if (this.audioMixFilter != null)
             {
                 this.stickerOverlayFilterGraph.Add(
-                    this.audioMixFitler.AddNamedArgument("inputs", audioMixFitler.inputs.Count)
-                        .Chain(FFMpegFilter.Name("volume").AddArgument(audioMixFitler.inputs.Count))
+                    this.audioMixFilter.AddNamedArgument("inputs", audioMixFilter.inputs.Count)
+                        .Chain(FFMpegFilter.Name("volume").AddArgument(audioMixFilter.inputs.Count))
                         .Output("aud"));
             }
 
@@ -1174,11 +1174,11 @@ namespace qb_media_composer
                 filters = "-filter_complex \"" + filters + "\"";
             }
 
-            float bF = -1.0f;
+            float videoBitrate = -1.0f;
             if (this.bitrateFactor != -1.0f) {
-                bF = this.bitrateFactor * Math.Min(this.maxFPS, 60) / 30;
+                videoBitrate = this.bitrateFactor * Math.Min(this.maxFPS, 60) / 30;
             }
-            string ffmpegVideoEncoding = this.qbMediaComposer.GetVideoEncodingSnippet(bF);
+            string ffmpegVideoEncoding = this.qbMediaComposer.GetVideoEncodingSnippet(videoBitrate);
             string ffmpegAudioEncoding = QbMediaComposer.GetAudioEncodingSnippet(false);
             if (noEncoding)
             {
@@ -1253,7 +1253,7 @@ namespace qb_media_composer
             includesGLSL = true;
         }
 
-        private void AddGammaFitler(FilterInfo filterInfo)
+        private void AddGammaFilter(FilterInfo filterInfo)
         {
             this.otherFiltersGraph.Add(FFMpegFilter.Name("eq").Input("vid").
                 AddNamedArgument("enable", "'"+GetFromUntilTimesExpression(filterInfo.start, filterInfo.end)+"'").
@@ -1273,7 +1273,7 @@ namespace qb_media_composer
                 Output("vid"));
         }
 
-        private void AddImageAdustFitler(FilterInfo filterInfo)
+        private void AddImageAdjustFilter(FilterInfo filterInfo)
         {
             string power = GetPowerExpression(filterInfo, filterInfo.scale.GetUniformScale());
             FFMpegFilter filter = FFMpegFilter.Name("glsl").Input("vid").
@@ -1357,7 +1357,7 @@ namespace qb_media_composer
             this.otherFiltersGraph.Add(filter);
         }
 
-        private void AddGrayscaleFitler(FilterInfo filterInfo)
+        private void AddGrayscaleFilter(FilterInfo filterInfo)
         {
             this.otherFiltersGraph.Add(FFMpegFilter.Name("eq").Input("vid")
                 .AddNamedArgument("enable", "'"+GetFromUntilTimesExpression(filterInfo.start, filterInfo.end)+"'")
@@ -1366,7 +1366,7 @@ namespace qb_media_composer
                 .Output("vid"));
         }
 
-        private void AddNegateFitler(FilterInfo filterInfo)
+        private void AddNegateFilter(FilterInfo filterInfo)
         {
             this.otherFiltersGraph.Add(FFMpegFilter.Name("negate").Input("vid")
                 .AddNamedArgument("enable", "'"+GetFromUntilTimesExpression(filterInfo.start, filterInfo.end)+"'")
@@ -1434,7 +1434,7 @@ namespace qb_media_composer
                 Output("vid"));
         }
 
-        private string FinishPreviosTransition(string videoInputName)
+        private string FinishPreviousTransition(string videoInputName)
         {
             this.preConcatFilterGraph.Add(
                 FFMpegFilter.Name("format").Input(videoInputName)
@@ -1556,10 +1556,10 @@ namespace qb_media_composer
                                    .Chain(FFMpegFilter.Name("crop").AddNamedArgument("h", "ih/2").AddNamedArgument("y", 0)).ToString();
 
         }
-        internal static string GetChromaKeyedVideoChain(string color = "06ff07", float blend = 0.0f, float similiarity = 0.2f, string[] outputNames = null)
+        internal static string GetChromaKeyedVideoChain(string color = "06ff07", float blend = 0.0f, float similarity = 0.2f, string[] outputNames = null)
         {
             FFMpegFilter chromakeyFilter = FFMpegFilter.Name("chromakey").AddArgument("0x"+color)
-                .AddNamedArgument("blend", blend).AddNamedArgument("similarity", similiarity);
+                .AddNamedArgument("blend", blend).AddNamedArgument("similarity", similarity);
 
             if (outputNames != null && outputNames.Length > 0)
             {
@@ -1605,9 +1605,9 @@ namespace qb_media_composer
             return GetBetweenTimesExpression(start / 1000.0f, end / 1000.0f, timeConstant);
         }
 
-        private static string GetFromUntilTimesExpression(int start, int end, string timeContsant = "t")
+        private static string GetFromUntilTimesExpression(int start, int end, string timeConstant = "t")
         {
-            return GetFromUntilTimesExpression(start / 1000.0f, end / 1000.0f, timeContsant);
+            return GetFromUntilTimesExpression(start / 1000.0f, end / 1000.0f, timeConstant);
         }
 
         private static string GetBetweenTimesExpression(float startInSeconds, float endInSeconds, string timeConstant = "t")
@@ -1705,12 +1705,12 @@ namespace qb_media_composer
             string isIncrementingAmount = String.Format("min(max(zoom, pzoom)+{0}, {1})",
                 visualTimeIncrement,
                 progressIncrement);
-            string isDecreamenting = String.Format("max(max(zoom, pzoom)-{0}, 1)",
+            string isDecrementing = String.Format("max(max(zoom, pzoom)-{0}, 1)",
                 visualTimeDecrement);
 
             FFMpegFilter overlayFilterElement =
                 FFMpegFilter.Name("zoompan").
-                    AddNamedArgument("z", "'if("+isChangingAmount+", " + isIncrementingAmount + ", " + isDecreamenting+ ")'").
+                    AddNamedArgument("z", "'if("+isChangingAmount+", " + isIncrementingAmount + ", " + isDecrementing+ ")'").
                     AddNamedArgument("x", xValue).
                     AddNamedArgument("y", yValue).
                     AddNamedArgument("d", 1).AddNamedArgument("fps", fps).
@@ -2144,13 +2144,13 @@ namespace qb_media_composer
                     int duration = vectorInfo.end-vectorInfo.start;
 
                     for (int i = 0; i <= frameEnd - frameStart; ++i) {
-                        double ydt;
+                        double progress;
                         switch (vectorInfo.function) {
                             case "out-back":
-                                ydt = easeOutBack.GetYForT((double) i / (frameEnd - frameStart), duration);
+                                progress = easeOutBack.GetYForT((double) i / (frameEnd - frameStart), duration);
                                 break;
                             default:
-                                ydt = i/(double) (frameEnd-frameStart);
+                                progress = i/(double) (frameEnd-frameStart);
                                 break;
 
                         }
@@ -2158,10 +2158,10 @@ namespace qb_media_composer
                         double nextVal = LERP(vectorInfo.startingValue,
                              vectorInfo.finalValue.HasValue
                                  ? (double) vectorInfo.finalValue
-                                 : 1.0, ydt);
-                        int fitInedToVector = i + frameStart;
-                        if (scalePerFrame.ContainsKey(fitInedToVector)) {
-                            scalePerFrame[fitInedToVector] *= nextVal;
+                                 : 1.0, progress);
+                        int frameIndex = i + frameStart;
+                        if (scalePerFrame.ContainsKey(frameIndex)) {
+                            scalePerFrame[frameIndex] *= nextVal;
                         } else {
                             scalePerFrame.Add(i + frameStart, nextVal);
                         }
@@ -2274,7 +2274,7 @@ namespace qb_media_composer
                         animation.ratio = ratio;
                         animation.timeConstant = "t";
                         animation.isVerticalAnimation = isVerticalVector;
-                        settersString.Add(animation.GetRelativeTimeVaribleSetter(settersString.Count));
+                        settersString.Add(animation.GetRelativeTimeVariableSetter(settersString.Count));
                     }
                 });
                 animationsList.ForEach(delegate(RepeatableAnimation animation)
@@ -2575,13 +2575,13 @@ namespace qb_media_composer
                     .Output("vid"));
         }
 
-        private static string GetTimeString(int timeInMiliSeconds)
+        private static string GetTimeString(int timeInMilliseconds)
         {
-            double total_seconds = Math.Floor((Double)(timeInMiliSeconds / 1000.0f));
+            double total_seconds = Math.Floor((Double)(timeInMilliseconds / 1000.0f));
             double minutes = Math.Floor((total_seconds / 60));
             double seconds = (total_seconds % 60);
-            int miliSeconds = (timeInMiliSeconds % 1000);
-            return string.Format("00:{0}:{1},{2}", minutes, seconds, miliSeconds);
+            int milliseconds = (timeInMilliseconds % 1000);
+            return string.Format("00:{0}:{1},{2}", minutes, seconds, milliseconds);
         }
 
         private static int GCD(int a, int b)
@@ -2603,9 +2603,9 @@ namespace qb_media_composer
 
         private static Tuple<int, int> ResolutionStringToWidthAndHeight(string resolution)
         {
-            string[] resultionTuple = resolution.Split('x');
-            int renderResolutionX = int.Parse(resultionTuple[0]);
-            int renderResolutionY = int.Parse(resultionTuple[1]);
+            string[] resolutionTuple = resolution.Split('x');
+            int renderResolutionX = int.Parse(resolutionTuple[0]);
+            int renderResolutionY = int.Parse(resolutionTuple[1]);
 
             return new Tuple<int, int>(renderResolutionX, renderResolutionY);
         }
