@@ -119,8 +119,7 @@ namespace DllBridge {
                 return obj.ToString();
             }
             var json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-                var str = json.Serialize(obj);
-            return str;
+            return json.Serialize(obj);
             } catch (Exception ex)
             {
             System.Console.WriteLine(TAG + " Error: toJson " + ex.ToString());

@@ -89,7 +89,7 @@ namespace qb_media_composer
                         Task.WaitAll(task);
 
                         //clear handing process(es)
-                        m_objActiveRenders.TryRemove("DownscaleMediaFile", out Guid finished_pid);
+                        m_objActiveRenders.TryRemove("DownscaleMediaFile", out _);
                         bIncompleteProcessing = false;
 
                         if (VERBOSE_MODE)
@@ -105,7 +105,7 @@ namespace qb_media_composer
                     {
                         callback(new FFMpegResult { error = string.Format("Exception DownscaleMediaFile : {0}", e) });
                         if(bIncompleteProcessing)
-                            m_objActiveRenders.TryRemove("DownscaleMediaFile", out Guid pid);
+                            m_objActiveRenders.TryRemove("DownscaleMediaFile", out _);
                     }
                 });
             }
@@ -152,7 +152,7 @@ namespace qb_media_composer
                         Task.WaitAll(task);
 
                         //clear handing process(es)
-                        m_objActiveRenders.TryRemove("GetAudioFileFromVideo", out Guid pid);
+                        m_objActiveRenders.TryRemove("GetAudioFileFromVideo", out _);
                         bIncompleteProcessing = false;
 
                         if (VERBOSE_MODE)
@@ -164,7 +164,7 @@ namespace qb_media_composer
                     {
                         callback(new FFMpegResult { error = string.Format("Exception GetAudioFileFromVideo : {0}", e) });
                         if (bIncompleteProcessing)
-                            m_objActiveRenders.TryRemove("GetAudioFileFromVideo", out Guid pid);
+                            m_objActiveRenders.TryRemove("GetAudioFileFromVideo", out _);
                     }
                 });
             }
@@ -230,7 +230,7 @@ namespace qb_media_composer
                         Task.WaitAll(task);
 
                         //clear handing process(es)
-                        m_objActiveRenders.TryRemove(rendererKey, out Guid rogue_pid);
+                        m_objActiveRenders.TryRemove(rendererKey, out _);
                         bIncompleteProcessing = false;
 
                         if (VERBOSE_MODE)
@@ -242,7 +242,7 @@ namespace qb_media_composer
                     {
                         callback(new FFMpegResult { error = string.Format("Exception SaveStreamToFileFromMediaContainerFile : {0}", e) });
                         if (bIncompleteProcessing)
-                            m_objActiveRenders.TryRemove(rendererKey, out Guid crashed_pid);
+                            m_objActiveRenders.TryRemove(rendererKey, out _);
                     }
                 });
             }

@@ -24,8 +24,7 @@ namespace qb_media_composer
                 Console.WriteLine(jsonString);
             }
 
-            var obj = serializer.Deserialize<Dictionary<string, object>>(jsonString);
-            return obj;
+            return serializer.Deserialize<Dictionary<string, object>>(jsonString);
         }
 
         private void LerpNotifyById(string id, double a, double b, double t)
@@ -167,7 +166,7 @@ namespace qb_media_composer
                                         ffProbeData =
                                             ReadToObject<FFProbeResult>(output);
                                     }
-                                    catch (Exception exception1)
+                                    catch (Exception)
                                     {
                                         if (VERBOSE_MODE)
                                             Console.WriteLine(
@@ -457,7 +456,7 @@ namespace qb_media_composer
                         filterJsons, resolution,
                         canvasResolution,
                         cropBox,
-                        bitrateFactor != 0 ? bitrateFactor : 8,
+                        bitrateFactor != 0 ? bitrateFactor : DEFAULT_BITRATE_FACTOR,
                         fps, noAudio, noEncoding, extraOutputs,
                         p_blnIsSetForcedFpsFromInputs: fps == -1 && encoder!="nvidia");
                     

@@ -20,11 +20,11 @@ namespace qb_media_composer
             var listPath = $"{targetFolder}temp_{(DateTime.Now - DateTime.MinValue).TotalSeconds}.txt";
             var filePath = targetFolder + targetFile;
             var fullFileName = "\"" + filePath + "\"";
-            var vse = GetVideoEncodingSnippet();
-            var ase = GetAudioEncodingSnippet();
+            var videoEncoding = GetVideoEncodingSnippet();
+            var audioEncoding = GetAudioEncodingSnippet();
             var listContent = "file '" + blob + "'";
             var command = " -f concat -safe 0 -protocol_whitelist file,data -i \"" + listPath +
-                          "\" -movflags frag_keyframe+empty_moov+default_base_moof " + ase + " " + vse;
+                          "\" -movflags frag_keyframe+empty_moov+default_base_moof " + audioEncoding + " " + videoEncoding;
             if (File.Exists(filePath))
             {
                 var temp = filePath.Replace(".mp4", ".copy.mp4");
@@ -361,7 +361,7 @@ namespace qb_media_composer
                         cmdExtraArgsSuffix = " -frames:v 1"
                     };
                     var composition = new RichMediaComposition(this, inputJsons, new string[0], "10x10", "10x10",
-                        null, 8.0f, 24, false, false, null, false, waveformParams);
+                        null, DEFAULT_BITRATE_FACTOR, 24, false, false, null, false, waveformParams);
 
                     var argsString = composition.GenerateFFMpegCommand();
                     ExternalMessage(argsString);

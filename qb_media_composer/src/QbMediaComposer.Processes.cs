@@ -382,8 +382,7 @@ namespace qb_media_composer
                     {
                         process.Dispose();
                     }
-                    StatefulProcess tmpProc;
-                    m_objRunningProcesses.TryRemove(pid, out tmpProc);
+                    m_objRunningProcesses.TryRemove(pid, out _);
                     if(extraCallback != null)
                     {
                         Task.Run(() => extraCallback.Invoke("cancelled"));
@@ -410,8 +409,7 @@ namespace qb_media_composer
                 {
                     process.Dispose();
                 }
-                StatefulProcess tmpProc;
-                m_objRunningProcesses.TryRemove(pid, out tmpProc);
+                m_objRunningProcesses.TryRemove(pid, out _);
             }
             return tcs.Task;
         }
@@ -506,8 +504,7 @@ namespace qb_media_composer
                     {
                         process.Dispose();
                     }
-                    StatefulProcess tmpProc;
-                    m_objRunningProcesses.TryRemove(pid, out tmpProc);
+                    m_objRunningProcesses.TryRemove(pid, out _);
                     if(extraCallback != null)
                     {
                         Task.Run(() => extraCallback.Invoke("cancelled"));
@@ -532,8 +529,7 @@ namespace qb_media_composer
                 {
                     process.Dispose();
                 }
-                StatefulProcess tmpProc;
-                m_objRunningProcesses.TryRemove(pid, out tmpProc);
+                m_objRunningProcesses.TryRemove(pid, out _);
             }
             return tcs.Task;
         }

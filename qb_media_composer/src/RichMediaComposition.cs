@@ -179,7 +179,7 @@ namespace qb_media_composer
                         Tuple<float, float> finalValue = CanvasCoordinatesToVideoPosition(0, (int)vector.finalValue, this.originalCanvasSize,
                             this.outputRenderSize);
                         vector.startingValue = (int)(startingValue.Item2 * this.outputRenderSize.Item2);
-                        vector.finalValue = (float)(int)(finalValue.Item2 * this.outputRenderSize.Item2);
+                        vector.finalValue = (int)(finalValue.Item2 * this.outputRenderSize.Item2);
                     }
                     else
                     {
@@ -187,7 +187,7 @@ namespace qb_media_composer
                         Tuple<float, float> finalValue = CanvasCoordinatesToVideoPosition((int)vector.finalValue, 0, this.originalCanvasSize,
                             this.outputRenderSize);
                         vector.startingValue = (int)(startingValue.Item1 * this.outputRenderSize.Item1);
-                        vector.finalValue = (float)(int)(finalValue.Item1 * this.outputRenderSize.Item1);
+                        vector.finalValue = (int)(finalValue.Item1 * this.outputRenderSize.Item1);
                     }
 
                 }
@@ -708,8 +708,8 @@ namespace qb_media_composer
         {
 
             // calculate actual image size on canvas ("in_w" and "in_h" are adjusted resolution of the image)
-            float canvasRatio = ((float) canvasSize.Item2 / (float) canvasSize.Item1);
-            float imageRatio = (float) videoSize.Item2 / (float) videoSize.Item1;
+            float canvasRatio = ((float) canvasSize.Item2 / canvasSize.Item1);
+            float imageRatio = (float) videoSize.Item2 / videoSize.Item1;
 
 
             int outW = canvasSize.Item1;
@@ -736,8 +736,8 @@ namespace qb_media_composer
             Tuple<int, int> videoSize)
         {
             Tuple<int, int, int, int> outLocationSize = GetVideoCoordinatesOnCanvas(canvasSize, videoSize);
-            float xPosition = (float)(x - outLocationSize.Item1) / (float)outLocationSize.Item3;
-            float yPosition = (float)(y - outLocationSize.Item2) / (float)outLocationSize.Item4;
+            float xPosition = (float)(x - outLocationSize.Item1) / outLocationSize.Item3;
+            float yPosition = (float)(y - outLocationSize.Item2) / outLocationSize.Item4;
             
             return new Tuple<float, float>(xPosition, yPosition);
         }
@@ -1668,7 +1668,7 @@ namespace qb_media_composer
             float transitionInInSeconds = filterInfo.transitionInTime / 1000.0f;
             float transitionOutInSeconds = filterInfo.transitionOutTime / 1000.0f;
             
-            double progressIncrement = 1.0d / (double) filterInfo.scale.GetUniformScale();
+            double progressIncrement = 1.0d / filterInfo.scale.GetUniformScale();
             bool needsAnotherZoomPan = false;
             if (progressIncrement > 10.0)
             {
@@ -1734,7 +1734,7 @@ namespace qb_media_composer
             float startInSeconds = filterInfo.start / 1000.0f;
 
             float durationInSeconds = filterInfo.duration / 1000.0f;
-            double delta = Math.Ceiling((double)(durationInSeconds * fps));
+            double delta = Math.Ceiling(durationInSeconds * fps);
             if (filterGraph == null) {
                 filterGraph = this.otherFiltersGraph;
             }
@@ -2139,8 +2139,8 @@ namespace qb_media_composer
                 }
 
                 animation.vectors.ToList().ForEach(delegate(VectorInfo vectorInfo) {
-                    int frameStart = (int) Math.Floor((double) ((vectorInfo.start * fps) / 1000.0f));
-                    int frameEnd = (int) Math.Floor((double) ((vectorInfo.end * fps) / 1000.0f)) ;
+                    int frameStart = (int) Math.Floor((vectorInfo.start * fps) / 1000.0f);
+                    int frameEnd = (int) Math.Floor((vectorInfo.end * fps) / 1000.0f) ;
                     int duration = vectorInfo.end-vectorInfo.start;
 
                     for (int i = 0; i <= frameEnd - frameStart; ++i) {
@@ -2360,8 +2360,8 @@ namespace qb_media_composer
             string watermarkPath = System.IO.Path.Combine("./", "watermark.mkv");
             inputsSection.Append("-stream_loop -1 -i \""+watermarkPath+"\" ");
 
-            otherFiltersGraph.Add(FFMpegFilter.Name("overlay").Input(videoOutputName).Input(currentInputIndex, "v").AddNamedArgument("x", String.Format("'{0} + ({1}-w)/2'", filterInfo.x, Math.Ceiling((double)watermarkWidth)))
-                .AddNamedArgument("y", String.Format("'H-{0}-{1}'", Math.Ceiling((double)watermarkHeight), filterInfo.y))
+            otherFiltersGraph.Add(FFMpegFilter.Name("overlay").Input(videoOutputName).Input(currentInputIndex, "v").AddNamedArgument("x", String.Format("'{0} + ({1}-w)/2'", filterInfo.x, Math.Ceiling(watermarkWidth)))
+                .AddNamedArgument("y", String.Format("'H-{0}-{1}'", Math.Ceiling(watermarkHeight), filterInfo.y))
                 .AddNamedArgument("shortest", 1).Output(videoOutputName));
 
             return otherFiltersGraph;
@@ -2370,7 +2370,7 @@ namespace qb_media_composer
         internal static string GetWatermarkOnlyCommand(string filterInfoString)
         {
             FilterInfo filterInfo = ReadToObject<FilterInfo>(filterInfoString);
-            Double watermarkHeight = Math.Ceiling((Double)filterInfo.scale.x);
+            Double watermarkHeight = Math.Ceiling(filterInfo.scale.x);
             int padding = filterInfo.x;
             StringBuilder inputsSection = new StringBuilder();
             inputsSection.Append(String.Format("-f lavfi -i nullsrc=s={0}x{1}:d=1,format=rgba ", padding * 2+watermarkHeight, 140));
@@ -2577,7 +2577,7 @@ namespace qb_media_composer
 
         private static string GetTimeString(int timeInMilliseconds)
         {
-            double total_seconds = Math.Floor((Double)(timeInMilliseconds / 1000.0f));
+            double total_seconds = Math.Floor(timeInMilliseconds / 1000.0f);
             double minutes = Math.Floor((total_seconds / 60));
             double seconds = (total_seconds % 60);
             int milliseconds = (timeInMilliseconds % 1000);
